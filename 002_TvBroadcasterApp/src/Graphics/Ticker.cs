@@ -1,0 +1,6 @@
+/*
+ * Immutable ticker content; equal values skip rebuilding the band.
+ */
+namespace TvBroadcaster.App.Graphics;
+
+public sealed record Ticker(string Text, TickerSpeed Speed = TickerSpeed.Normal, string Label = "", Accent LabelColour = Accent.Red, TickerBar Bar = TickerBar.Dark);

@@ -1,0 +1,16 @@
+/*
+ * Immutable streaming destination whose records compare equal when all their values match.
+ */
+#nullable enable
+
+using TvBroadcaster.Core.Panel;
+
+namespace TvBroadcaster.App.Services;
+
+public sealed record MainTarget(
+    string Name,
+    string ServerUrl,
+    string StreamKey,
+    Encoding Encoding,
+    string? ChannelId,
+    bool CanGoLive);
