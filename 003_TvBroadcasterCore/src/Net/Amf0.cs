@@ -2,8 +2,8 @@
  * Decodes AMF0 values from a byte span by moving one shared position forward. ReadAll calls Read
  * until the span is used up. Read dispatches on each value's one-byte type marker and sends
  * objects and ECMA arrays to ReadProperties, which reads key/value pairs by calling Read until the
- * end sequence. Numbers and lengths are big-endian, and strings are UTF-8. The write helpers emit
- * the same big-endian, length-prefixed key layout.
+ * end sequence. Numbers and lengths are big-endian, and strings are UTF-8. Write encodes one value
+ * the other way round, and its helpers emit the same big-endian, length-prefixed key layout.
  */
 using System.Buffers.Binary;
 using System.Runtime.CompilerServices;
@@ -14,7 +14,7 @@ namespace TvBroadcaster.Core.Net;
 
 /// <summary>Minimal AMF0 — the command format of flash-format encoders:
 /// Number, Boolean, String, Object, Null, ECMAArray, StrictArray, LongString.
-/// Decodes a message payload into a list of values.</summary>
+/// Decodes a message payload into a list of values, and encodes the values a publisher sends.</summary>
 public static class Amf0
 {
     /// <summary>
@@ -109,6 +109,62 @@ public static class Amf0
         string s = Encoding.UTF8.GetString(d.Slice(pos, len));
         pos += len;
         return s;
+    }
+
+    /// <summary>
+    /// Encodes one value: null, a double, a bool, a string (a long string past 65,535 UTF-8 bytes)
+    /// or a string-keyed dictionary, which becomes an Object whose values are encoded in turn.
+    /// For example, true is written as 01 01 and "live" as 02 00 04 6C 69 76 65.
+    /// </summary>
+    public static void Write(Stream s, object? value)
+    {
+        switch (value)
+        {
+            case null:
+                s.WriteByte(Null);
+                break;
+            case double n:
+            {
+                s.WriteByte(Number);
+                Span<byte> b = stackalloc byte[8];
+                BinaryPrimitives.WriteDoubleBigEndian(b, n);
+                s.Write(b);
+                break;
+            }
+            case bool f:
+                s.WriteByte(Boolean);
+                s.WriteByte(f ? (byte)1 : (byte)0);
+                break;
+            case string text:
+            {
+                var bytes = Encoding.UTF8.GetBytes(text);
+                if (bytes.Length > ushort.MaxValue)
+                {
+                    s.WriteByte(LongString);
+                    WriteU32(s, (uint)bytes.Length);
+                }
+                else
+                {
+                    s.WriteByte(String);
+                    WriteU16(s, (ushort)bytes.Length);
+                }
+                s.Write(bytes);
+                break;
+            }
+            case IEnumerable<KeyValuePair<string, object?>> map:
+                s.WriteByte(Object);
+                foreach (var (key, v) in map)
+                {
+                    WriteKey(s, key);
+                    Write(s, v);
+                }
+                // The end sequence ReadProperties looks for: an empty key, then ObjectEnd.
+                WriteU16(s, 0);
+                s.WriteByte(ObjectEnd);
+                break;
+            default:
+                throw new ArgumentException($"AMF0 can't encode a {value.GetType().Name}.", nameof(value));
+        }
     }
 
     static void WriteKey(Stream s, string key)

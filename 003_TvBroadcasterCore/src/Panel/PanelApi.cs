@@ -91,7 +91,7 @@ public sealed class PanelApi
 
     /// <summary>POST /login. An error response may carry
     /// two_factor_required=true with no token.</summary>
-    public async Task<(string Token, List<Channel> Channels)> LoginAsync(string login, string password, string? code, CancellationToken ct)
+    public async Task<(string Token, List<Channel> Channels)> LoginAsync(string login, string password, string? code, CancellationToken ct = default)
     {
         // platform is fixed to "windows" and device is this machine's name.
         var body = new Dictionary<string, object?>
@@ -117,7 +117,7 @@ public sealed class PanelApi
     }
 
     /// <summary>GET /me → the channels this login can access.</summary>
-    public async Task<List<Channel>> ChannelsAsync(CancellationToken ct)
+    public async Task<List<Channel>> ChannelsAsync(CancellationToken ct = default)
     {
         var data = await SendAsync(HttpMethod.Get, "me", null, ct).ConfigureAwait(false);
         return ParseChannels(data);
@@ -135,7 +135,7 @@ public sealed class PanelApi
 
     /// <summary>GET /channels/{id}/state → current server-side viewer count.
     /// Null when the count is unavailable.</summary>
-    public async Task<int?> ViewersAsync(string id, CancellationToken ct)
+    public async Task<int?> ViewersAsync(string id, CancellationToken ct = default)
     {
         var data = await SendAsync(HttpMethod.Get, $"channels/{id}/state", null, ct).ConfigureAwait(false);
         // The count is read as a double, so both 12 and 12.0 parse, and a fraction is truncated:
@@ -145,7 +145,7 @@ public sealed class PanelApi
     }
 
     /// <summary>The per-second telemetry call.</summary>
-    public Task HeartbeatAsync(string id, bool live, object stats, CancellationToken ct) =>
+    public Task HeartbeatAsync(string id, bool live, object stats, CancellationToken ct = default) =>
         SendAsync(HttpMethod.Post, $"channels/{id}/encoder-heartbeat",
             new { live, platform = "windows", device = Environment.MachineName, stats }, ct);
 
@@ -175,7 +175,7 @@ public sealed class PanelApi
         var name = info.Name;
         // Identifies THIS file so a resume/restart lands in the right partial file.
         var fingerprint = Convert.ToHexStringLower(
-            SHA256.HashData(Encoding.UTF8.GetBytes($"{id}|{info.FullName}|{name}|{size}")));
+            SHA256.HashData(System.Text.Encoding.UTF8.GetBytes($"{id}|{info.FullName}|{name}|{size}")));
 
         // A change in channel, full path, name or size gives a new fingerprint and so a fresh
         // partial file on the panel.
@@ -279,7 +279,7 @@ public sealed class PanelApi
 
     /// <summary>Official Windows desktop build as published by the panel.
     /// Null when no build is published (available == false).</summary>
-    public async Task<(string Version, int Build, string Url, string Notes)?> WindowsReleaseAsync(CancellationToken ct)
+    public async Task<(string Version, int Build, string Url, string Notes)?> WindowsReleaseAsync(CancellationToken ct = default)
     {
         var data = await SendAsync(HttpMethod.Get, "windows-version", null, ct).ConfigureAwait(false);
         // Only an explicit available=false short-circuits; a missing flag falls through to the
@@ -317,7 +317,7 @@ public sealed class PanelApi
     }
 
     /// <summary>POST /logout — server-side token revoke.</summary>
-    public Task LogoutAsync(CancellationToken ct) => SendAsync(HttpMethod.Post, "logout", null, ct);
+    public Task LogoutAsync(CancellationToken ct = default) => SendAsync(HttpMethod.Post, "logout", null, ct);
 
     /// <summary>
     /// Null array entries are skipped, and a missing "channels" key gives an empty list.
