@@ -164,6 +164,8 @@ public sealed class BroadcastEngine : IAsyncDisposable
 
         var avcC = _encoder?.AvcC ?? throw new InvalidOperationException("The video encoder didn't start.");
         var s = _settings!;
+        // An error belongs to the recording it came from; this one starts clean.
+        _recordingError = null;
         _recorder = new Mp4Recorder(path, s.Width, s.Height, s.Fps, avcC,
                                     _audio.Asc, s.AudioKbps);
         // The recorder discards everything until a keyframe, so one is asked for rather than
@@ -538,9 +540,9 @@ public sealed class BroadcastEngine : IAsyncDisposable
                 all.Select(t => new TargetStatus(
                         t.Spec.Id, t.Spec.Name,
                         t.Failed ? TargetState.Failed
-                        : t.Client is { Connected: true } ? TargetState.Connected
-                        : t.EverConnected ? TargetState.Disconnected
-                        : TargetState.New,
+                        : t.Client is { Connected: true } ? TargetState.Live
+                        : t.EverConnected ? TargetState.Retrying
+                        : TargetState.Connecting,
                         t.Error))
                    .ToList(),
                 all.FirstOrDefault(t => t.Failed)?.Error

@@ -4,7 +4,8 @@
  * and share one lock, one packet and one format context. The file's timeline starts at the first
  * video keyframe, and audio from before it is discarded. Timestamps move from broadcast
  * microseconds onto 90 kHz for video and 48 kHz for audio and are forced to keep increasing, and
- * the first failed write sets Error, after which every write is skipped.
+ * the first failed write sets Error, after which every write is skipped. The constructor opens a
+ * fragmented file and Finish closes it once.
  */
 using FFmpeg.AutoGen;
 using TvBroadcaster.Core.Codecs;
@@ -56,6 +57,91 @@ public sealed partial class Mp4Recorder : IDisposable
     public long LastUs { get; private set; }
 
     public string? Error { get; private set; }
+
+    /// <summary>
+    /// Opens the file for H.264 at 90 kHz and AAC at 48 kHz and writes its header. The file is
+    /// fragmented at every keyframe, so what has been written plays even if Finish never runs.
+    /// </summary>
+    public unsafe Mp4Recorder(string path, int width, int height, int fps, byte[] avcC, byte[] asc, int audioKbps)
+    {
+        Ffmpeg.Init();
+        Path = path;
+        _startUs = _lastVideoDts = _lastAudioPts = long.MinValue;
+        Directory.CreateDirectory(System.IO.Path.GetDirectoryName(System.IO.Path.GetFullPath(path))!);
+
+        AVFormatContext* fmt = null;
+        Ffmpeg.Check(avformat_alloc_output_context2(&fmt, null, "mp4", path), "recording");
+        _fmt = fmt;
+        try
+        {
+            _video = avformat_new_stream(_fmt, null);
+            var v = _video->codecpar;
+            v->codec_type = AVMediaType.AVMEDIA_TYPE_VIDEO;
+            v->codec_id = AVCodecID.AV_CODEC_ID_H264;
+            v->width = width;
+            v->height = height;
+            SetExtradata(v, avcC);
+            _video->time_base = new AVRational { num = 1, den = 90_000 };
+            _video->avg_frame_rate = new AVRational { num = fps, den = 1 };
+
+            _audio = avformat_new_stream(_fmt, null);
+            var a = _audio->codecpar;
+            a->codec_type = AVMediaType.AVMEDIA_TYPE_AUDIO;
+            a->codec_id = AVCodecID.AV_CODEC_ID_AAC;
+            a->sample_rate = 48_000;
+            av_channel_layout_default(&a->ch_layout, 2);
+            a->frame_size = 1024;
+            a->bit_rate = audioKbps * 1000L;
+            SetExtradata(a, asc);
+            _audio->time_base = new AVRational { num = 1, den = 48_000 };
+
+            Ffmpeg.Check(avio_open(&_fmt->pb, path, AVIO_FLAG_WRITE), "recording file");
+            AVDictionary* options = null;
+            // An empty moov up front and a fragment at each keyframe: the file never depends on
+            // a trailer that a crash or a pulled plug would leave unwritten.
+            av_dict_set(&options, "movflags", "frag_keyframe+empty_moov+default_base_moof", 0);
+            var ret = avformat_write_header(_fmt, &options);
+            av_dict_free(&options);
+            Ffmpeg.Check(ret, "recording header");
+            _pkt = av_packet_alloc();
+            _open = true;
+        }
+        catch
+        {
+            Free();
+            throw;
+        }
+    }
+
+    /// <summary>
+    /// Writes the trailer and frees the muxer. A second call finds nothing open and returns.
+    /// </summary>
+    public unsafe void Finish()
+    {
+        lock (_gate)
+        {
+            if (_fmt == null) return;
+            if (_open)
+            {
+                _open = false;
+                if (av_write_trailer(_fmt) < 0) Error ??= "Recording stopped: couldn't finish the file.";
+            }
+            Free();
+        }
+    }
+
+    private unsafe void Free()
+    {
+        if (_pkt != null) { var p = _pkt; av_packet_free(&p); _pkt = null; }
+        if (_fmt != null)
+        {
+            if (_fmt->pb != null) avio_closep(&_fmt->pb);
+            // This also frees both streams and the extradata SetExtradata allocated for them.
+            avformat_free_context(_fmt);
+            _fmt = null;
+        }
+        _video = _audio = null;
+    }
 
     private static unsafe void SetExtradata(AVCodecParameters* p, byte[] data)
     {

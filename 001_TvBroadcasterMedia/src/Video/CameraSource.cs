@@ -243,6 +243,135 @@ public sealed unsafe partial class CameraSource : IDisposable
         return ret < 0 ? null : context;
     }
 
+    /// <summary>
+    /// One capture session: open the source, decode its pictures into Latest until it stops or
+    /// fails, then close everything. True when the session delivered at least one picture.
+    /// </summary>
+    bool RunOnce()
+    {
+        AVFormatContext* context = null;
+        AVCodecContext* decoder = null;
+        SwsContext* sws = null;
+        AVPacket* packet = null;
+        AVFrame* frame = null;
+        var delivered = false;
+        try
+        {
+            if (IsPhone)
+            {
+                Waiting = true;
+                context = OpenPhone();
+                Waiting = false;
+            }
+            else
+            {
+                // The first mode the camera accepts wins.
+                foreach (var mode in Modes)
+                {
+                    context = Open(mode);
+                    if (context != null || _stopped)
+                    {
+                        break;
+                    }
+                }
+                if (context == null && !_stopped)
+                {
+                    Error = $"Can't open {_device}. Another program may be using it.";
+                }
+            }
+            if (context == null)
+            {
+                return false;
+            }
+
+            // From here on a silent or stopped source can be interrupted as well.
+            context->interrupt_callback.callback = _interrupt;
+            Interlocked.Exchange(ref _lastPacketMs, Environment.TickCount64);
+            Ffmpeg.Check(ffmpeg.avformat_find_stream_info(context, null), "camera stream");
+            var index = Ffmpeg.Check(ffmpeg.av_find_best_stream(context, AVMediaType.AVMEDIA_TYPE_VIDEO, -1, -1, null, 0), "camera picture");
+            var stream = context->streams[index];
+            var codec = ffmpeg.avcodec_find_decoder(stream->codecpar->codec_id);
+            if (codec == null)
+            {
+                throw new InvalidOperationException("the camera's picture format can't be decoded");
+            }
+            decoder = ffmpeg.avcodec_alloc_context3(codec);
+            Ffmpeg.Check(ffmpeg.avcodec_parameters_to_context(decoder, stream->codecpar), "camera decoder");
+            Ffmpeg.Check(ffmpeg.avcodec_open2(decoder, codec, null), "camera decoder");
+            packet = ffmpeg.av_packet_alloc();
+            frame = ffmpeg.av_frame_alloc();
+
+            while (!_stopped)
+            {
+                var ret = ffmpeg.av_read_frame(context, packet);
+                if (ret < 0)
+                {
+                    // A phone that stops pushing ends its stream; anything else is a failure.
+                    if (!_stopped && ret != ffmpeg.AVERROR_EOF)
+                    {
+                        Error = $"{_device} stopped ({Ffmpeg.ErrorText(ret)}). Retrying…";
+                    }
+                    break;
+                }
+                Interlocked.Exchange(ref _lastPacketMs, Environment.TickCount64);
+                if (packet->stream_index == index && ffmpeg.avcodec_send_packet(decoder, packet) >= 0)
+                {
+                    while (ffmpeg.avcodec_receive_frame(decoder, frame) >= 0)
+                    {
+                        Publish(frame, ref sws);
+                        ffmpeg.av_frame_unref(frame);
+                        if (!delivered)
+                        {
+                            delivered = true;
+                            _connected = true;
+                            Error = null;
+                            Interlocked.Exchange(ref _droppedAtMs, 0);
+                        }
+                    }
+                }
+                ffmpeg.av_packet_unref(packet);
+            }
+        }
+        catch (Exception e)
+        {
+            if (!_stopped)
+            {
+                Error = $"{_device}: {e.Message}";
+            }
+        }
+        finally
+        {
+            _connected = false;
+            Waiting = false;
+            if (frame != null) ffmpeg.av_frame_free(&frame);
+            if (packet != null) ffmpeg.av_packet_free(&packet);
+            if (sws != null) ffmpeg.sws_freeContext(sws);
+            if (decoder != null) ffmpeg.avcodec_free_context(&decoder);
+            if (context != null) ffmpeg.avformat_close_input(&context);
+        }
+        return delivered;
+    }
+
+    /// <summary>The decoded picture as BGRA at its own size, stamped now.</summary>
+    void Publish(AVFrame* frame, ref SwsContext* sws)
+    {
+        int w = frame->width, h = frame->height;
+        if (w <= 0 || h <= 0)
+        {
+            return;
+        }
+        sws = ffmpeg.sws_getCachedContext(sws, w, h, (AVPixelFormat)frame->format, w, h,
+            AVPixelFormat.AV_PIX_FMT_BGRA, ffmpeg.SWS_BILINEAR, null, null, null);
+        var bgra = new byte[w * h * 4];
+        fixed (byte* p = bgra)
+        {
+            byte*[] dst = { p };
+            int[] stride = { w * 4 };
+            ffmpeg.sws_scale(sws, frame->data, frame->linesize, 0, h, dst, stride);
+        }
+        Volatile.Write(ref _latest, new VideoFrame(bgra, w, h, Clock.NowUs));
+    }
+
     void Run()
     {
         // Counts failed attempts in a row; the wait before the next one grows with it.
@@ -309,12 +438,6 @@ public sealed unsafe partial class CameraSource : IDisposable
         _thread?.Join(3000);
     }
 }
-
-/// <summary>How a camera's picture is laid out against the one from the rest of the screen.</summary>
-public enum CameraArrangement { CameraFullScreen, CameraBehind, ScreenFullScreen, Sbs, Pip }
-
-/// <summary>Where the inset sits when using picture-in-picture.</summary>
-public enum PipCorner { TopLeft, TopRight, BottomLeft, BottomRight }
 
 /// <summary>
 /// How a camera's picture is presented. Immutable.

@@ -153,9 +153,9 @@ public sealed class Compositor : IDisposable
     public byte[] CamerasPicture(IReadOnlyList<VideoFrame> cams, CameraShot shot)
     {
         var arrangement = shot.Arrangement;
-        // Zero or one camera, or the Full arrangement, reuses the full-frame camera path: the
+        // Zero or one camera, or the Single arrangement, reuses the full-frame camera path: the
         // first camera covers the frame, or the frame stays black when the list is empty.
-        if (cams.Count <= 1 || arrangement == CameraArrangement.Full)
+        if (cams.Count <= 1 || arrangement == CameraArrangement.Single)
             return SourcePicture(cams.Count > 0 ? cams[0] : null, null, SourceLayout.Full);
 
         var dst = new byte[Width * Height * 4];
@@ -208,7 +208,7 @@ public sealed class Compositor : IDisposable
                 }
                 break;
             }
-            default: // Split
+            default: // Grid
                 // Two cameras use two full-height halves rather than a 2×2 grid.
                 if (n == 2)
                 {

@@ -149,6 +149,177 @@ public sealed unsafe partial class MediaPlayer : IDisposable
         if (adec != null) avcodec_flush_buffers(adec);
     }
 
+    /// <summary>
+    /// The media thread. A picture is shown once and held for PictureSeconds; a video or audio
+    /// file is decoded in file order, its audio resampled to 48 kHz stereo float and pushed
+    /// AudioLeadUs ahead of the clock, its pictures published at their presentation time on the
+    /// same clock. Ended fires when the file ends or fails by itself, never after Dispose.
+    /// </summary>
+    void Run()
+    {
+        AVFormatContext* fmt = null;
+        AVCodecContext* vdec = null, adec = null;
+        SwsContext* sws = null;
+        SwrContext* swr = null;
+        var pkt = av_packet_alloc();
+        var frame = av_frame_alloc();
+        try
+        {
+            Ffmpeg.Check(avformat_open_input(&fmt, _path, null, null), "open " + System.IO.Path.GetFileName(_path));
+            avformat_find_stream_info(fmt, null);
+            Kind = KindOf(fmt, _path);
+            DurationSeconds = fmt->duration > 0 ? (double)fmt->duration / 1_000_000 : 0;
+            int vs = Kind == MediaKind.Audio ? -1 : av_find_best_stream(fmt, AVMEDIA_TYPE_VIDEO, -1, -1, null, 0);
+            int aus = Kind == MediaKind.Picture ? -1 : av_find_best_stream(fmt, AVMEDIA_TYPE_AUDIO, -1, -1, null, 0);
+            if (vs >= 0) vdec = OpenDecoder(fmt->streams[vs]);
+            if (aus >= 0) adec = OpenDecoder(fmt->streams[aus]);
+
+            if (Kind == MediaKind.Picture)
+            {
+                ShowPicture(fmt, vdec, vs, pkt, frame, ref sws);
+                HoldPicture();
+                return;
+            }
+
+            if (adec != null)
+            {
+                AVChannelLayout stereo;
+                av_channel_layout_default(&stereo, 2);
+                SwrContext* r = null;
+                Ffmpeg.Check(swr_alloc_set_opts2(&r, &stereo, AV_SAMPLE_FMT_FLT, 48_000,
+                    &adec->ch_layout, adec->sample_fmt, adec->sample_rate, 0, null), "audio resampler");
+                swr = r;
+                Ffmpeg.Check(swr_init(swr), "audio resampler");
+            }
+
+            // Media time t (µs from the file's start) plays at clock time baseUs + t; a pause
+            // moves the base on by its length, and a seek sets it afresh.
+            long startUs = fmt->start_time != AV_NOPTS_VALUE ? fmt->start_time : 0;
+            long baseUs = Clock.NowUs, skipUs = 0;
+            float[] samples = [];
+            bool draining = false;
+            while (_running)
+            {
+                long seek = Interlocked.Exchange(ref _seekToUs, -1);
+                if (seek >= 0)
+                {
+                    DoSeek(fmt, vdec, adec, seek + startUs);
+                    _audio.ClearMedia();
+                    // Frames decoded from the keyframe before the target are dropped.
+                    skipUs = seek;
+                    baseUs = Clock.NowUs - seek;
+                    PositionSeconds = seek / 1e6;
+                    draining = false;
+                }
+                if (_paused)
+                {
+                    var pausedAt = Clock.NowUs;
+                    while (_paused && _running && Interlocked.Read(ref _seekToUs) < 0) Thread.Sleep(20);
+                    baseUs += Clock.NowUs - pausedAt;
+                    continue;
+                }
+
+                AVCodecContext* dec;
+                AVStream* st;
+                if (!draining)
+                {
+                    if (av_read_frame(fmt, pkt) < 0)
+                    {
+                        // The end of the file: whatever the decoders hold back comes out first.
+                        draining = true;
+                        if (vdec != null) avcodec_send_packet(vdec, null);
+                        if (adec != null) avcodec_send_packet(adec, null);
+                        continue;
+                    }
+                    bool mine = pkt->stream_index == vs || pkt->stream_index == aus;
+                    dec = pkt->stream_index == vs ? vdec : adec;
+                    st = fmt->streams[pkt->stream_index];
+                    int sent = mine && dec != null ? avcodec_send_packet(dec, pkt) : -1;
+                    av_packet_unref(pkt);
+                    if (sent < 0) continue;
+                    Drain(dec, st);
+                    continue;
+                }
+
+                if (vdec != null) Drain(vdec, fmt->streams[vs]);
+                if (adec != null) Drain(adec, fmt->streams[aus]);
+                // Let the audio already pushed play out before the file counts as ended.
+                SleepUs(AudioLeadUs);
+                if (Interlocked.Read(ref _seekToUs) >= 0 || _paused) continue;
+                break;
+
+                // Every frame the decoder has ready, each at its own time.
+                void Drain(AVCodecContext* d, AVStream* s)
+                {
+                    while (_running && Interlocked.Read(ref _seekToUs) < 0 && avcodec_receive_frame(d, frame) >= 0)
+                    {
+                        long ts = frame->best_effort_timestamp != AV_NOPTS_VALUE ? frame->best_effort_timestamp : frame->pts;
+                        long t = ts == AV_NOPTS_VALUE ? 0 : av_rescale_q(ts, s->time_base, new AVRational { num = 1, den = 1_000_000 }) - startUs;
+                        if (t >= skipUs)
+                        {
+                            if (d == vdec)
+                            {
+                                SleepUs(baseUs + t - Clock.NowUs);
+                                Publish(frame, ref sws);
+                                PositionSeconds = t / 1e6;
+                            }
+                            else
+                            {
+                                SleepUs(baseUs + t - AudioLeadUs - Clock.NowUs);
+                                int room = swr_get_out_samples(swr, frame->nb_samples);
+                                if (samples.Length < room * 2) samples = new float[room * 2];
+                                int got;
+                                fixed (float* o = samples)
+                                {
+                                    var outp = (byte*)o;
+                                    got = swr_convert(swr, &outp, room, frame->extended_data, frame->nb_samples);
+                                }
+                                if (got > 0) _audio.PushMedia(samples, got * 2);
+                                if (vdec == null) PositionSeconds = t / 1e6;
+                            }
+                        }
+                        av_frame_unref(frame);
+                    }
+                }
+            }
+        }
+        catch (Exception e)
+        {
+            Error = e.Message;
+        }
+        finally
+        {
+            // The pointers the frame loop uses are freed through copies, as the loop can't
+            // share a local whose address is taken.
+            var f = frame; av_frame_free(&f);
+            av_packet_free(&pkt);
+            var r = swr; if (r != null) swr_free(&r);
+            if (sws != null) sws_freeContext(sws);
+            var v = vdec; if (v != null) avcodec_free_context(&v);
+            var a = adec; if (a != null) avcodec_free_context(&a);
+            if (fmt != null) avformat_close_input(&fmt);
+        }
+        // Dispose clears _running first, so only an end of the file's own raises Ended.
+        if (_running) Ended?.Invoke();
+    }
+
+    /// <summary>Holds a shown picture for PictureSeconds of unpaused time, from any seek.</summary>
+    void HoldPicture()
+    {
+        DurationSeconds = PictureSeconds;
+        var last = Clock.NowUs;
+        while (_running)
+        {
+            var seek = Interlocked.Exchange(ref _seekToUs, -1);
+            if (seek >= 0) PositionSeconds = Math.Min(PictureSeconds, seek / 1e6);
+            var now = Clock.NowUs;
+            if (!_paused) PositionSeconds += (now - last) / 1e6;
+            last = now;
+            if (PositionSeconds >= PictureSeconds) return;
+            Thread.Sleep(20);
+        }
+    }
+
     /// <summary>A still image holds a single frame; it is decoded once and stays up.</summary>
     void ShowPicture(AVFormatContext* fmt, AVCodecContext* vdec, int vs, AVPacket* pkt, AVFrame* frame, ref SwsContext* sws)
     {

@@ -247,7 +247,9 @@ public sealed class RtmpClient : IAsyncDisposable
         // zero.
         body[0] = 0x17; body[1] = 0;
         avcC.CopyTo(body, 5);
-        Enqueue(CsidVideo, MsgVideo, ts, body, true);
+        // A sequence header is not media: DropBacklog keeps it, since nothing after it decodes
+        // without it.
+        Enqueue(CsidVideo, MsgVideo, ts, body, false);
     }
 
     public void QueueVideo(byte[] avcc, uint dtsMs, int ctsMs, bool keyframe)
@@ -271,7 +273,7 @@ public sealed class RtmpClient : IAsyncDisposable
         // AudioSpecificConfig.
         body[0] = 0xAF; body[1] = 0;
         asc.CopyTo(body, 2);
-        Enqueue(CsidAudio, MsgAudio, ts, body, true);
+        Enqueue(CsidAudio, MsgAudio, ts, body, false);
     }
 
     public void QueueAudio(ReadOnlySpan<byte> aac, uint ts)
