@@ -88,12 +88,12 @@ public sealed partial class ClipsPage : Microsoft.UI.Xaml.Controls.Page
     };
 
     /// <summary>
-    /// This is non-null only when the mode is "ifastek". It prefers the current target's channel
+    /// This is non-null only when the mode is "meltarel". It prefers the current target's channel
     /// and falls back to the last one saved. When it is null, the Send button is left out and
     /// SendAsync returns at once.
     /// </summary>
     string? ChannelId =>
-        _studio.Settings.Mode == "ifastek" ? _studio.Target?.ChannelId ?? _studio.Settings.LastChannelId : null;
+        _studio.Settings.Mode == "meltarel" ? _studio.Target?.ChannelId ?? _studio.Settings.LastChannelId : null;
 
     void BuildList()
     {
@@ -172,7 +172,7 @@ public sealed partial class ClipsPage : Microsoft.UI.Xaml.Controls.Page
             // UI thread.
             _ = Task.Run(() =>
             {
-                try { return MediaPlayer.Probe(f.FullName).Length; } catch { return 0d; }
+                try { return MediaPlayer.Probe(f.FullName).duration; } catch { return 0d; }
             }).ContinueWith(t =>
                 DispatcherQueue.TryEnqueue(() =>
                 {
