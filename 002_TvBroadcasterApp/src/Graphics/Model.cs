@@ -13,3 +13,10 @@ public sealed record OnAirGraphics(
     string? Lyric = null,
     bool Clock = false,
     Logo? Logo = null);
+
+public enum LogoPosition { TopLeft, TopRight, BottomLeft, BottomRight }
+
+public enum LogoAnimation { Still, Shine, Pulse, FadeInOut }
+
+/// <summary>A verse over the whole picture, or in a bar along its foot.</summary>
+public enum TextPlacement { Full, Lower }

@@ -36,22 +36,22 @@ public static class Palette
         Accent.Red   => C(0xFFE8343F),
         Accent.Blue  => C(0xFF2F7BEA),
         Accent.Green => C(0xFF22B865),
-        _            => C(0xFFFFCF3A),   // Orange (default)
+        _            => C(0xFFFFCF3A),   // Gold (default)
     };
 
     /// <summary>
-    /// Unlisted accents fall to the orange arm, as in Light.
+    /// Unlisted accents fall to the gold arm, as in Light.
     /// </summary>
     public static Color Deep(Accent a) => a switch
     {
         Accent.Red   => C(0xFF9E0F1A),
         Accent.Blue  => C(0xFF0F3C8F),
         Accent.Green => C(0xFF0B6B37),
-        _            => C(0xFFE09A00),   // Orange
+        _            => C(0xFFE09A00),   // Gold
     };
 
     public static Color OnAccent(Accent a) =>
-        a == Accent.Orange ? C(0xFF141414) : C(0xFFFFFFFF);   // DarkText on orange, White elsewhere
+        a == Accent.Gold ? C(0xFF141414) : C(0xFFFFFFFF);   // DarkText on gold, White elsewhere
 
     /// <summary>Banner colours per bar colour.</summary>
     public static (Color Panel, Color Border, Color Text) Bar(TickerBar b) => b switch

@@ -6,7 +6,6 @@
  * because the Studio page needs that target. Load and navigation failures are shown in ErrorText
  * rather than thrown.
  */
-using Microsoft.Extensions.DependencyInjection;
 using Microsoft.UI.Xaml;
 using Microsoft.UI.Xaml.Controls;
 using Microsoft.UI.Xaml.Media;

@@ -186,7 +186,7 @@ public sealed partial class SettingsPage : Page
                 toggle.Toggled += (_, _) => _studio.SetDestinationEnabled(dest, toggle.IsOn);
                 var edit = Ui.Quiet(hasKey ? "Edit key" : "Add key", async (_, _) =>
                 {
-                    await DestinationEditor.EditAsync(XamlRoot, dest, create: false);
+                    await DestinationEditor.EditAsync(XamlRoot, dest, isNew: false);
                     Rebuild();                       // add/edit/remove may have changed the list
                 });
                 edit.HorizontalAlignment = HorizontalAlignment.Right;
@@ -203,7 +203,7 @@ public sealed partial class SettingsPage : Page
                 // A new destination is added to the settings only when the editor reports success;
                 // cancelling leaves the list unchanged.
                 var d = new Destination { Kind = "custom" };
-                if (await DestinationEditor.EditAsync(XamlRoot, d, create: true))
+                if (await DestinationEditor.EditAsync(XamlRoot, d, isNew: true))
                 {
                     S.Destinations.Add(d); S.Save();
                 }

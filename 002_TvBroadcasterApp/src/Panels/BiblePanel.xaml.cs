@@ -12,6 +12,7 @@ using Microsoft.UI.Xaml.Controls;
 using Microsoft.UI.Xaml.Media;
 using TvBroadcaster.App.Graphics;
 using TvBroadcaster.App.Services;
+using TvBroadcaster.Core.Models;
 
 namespace TvBroadcaster.App.Panels;
 

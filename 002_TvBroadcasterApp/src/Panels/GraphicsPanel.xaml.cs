@@ -196,8 +196,9 @@ public sealed partial class GraphicsPanel : UserControl
             LogoError.Visibility = Visibility.Collapsed;
 
             // Loading runs off the UI thread before anything is copied or stored, so a picture
-            // that fails here lands in the catch and the previous logo stays in place.
-            await Task.Run(() => LogoImage.Load(file.Path));
+            // that fails here lands in the catch and the previous logo stays in place. The
+            // smallest height will do: the load only proves that the file decodes.
+            await Task.Run(() => LogoImage.Load(file.Path, 2));
 
             Directory.CreateDirectory(LogoFolder);
             // The name is the current time to the second plus the lowercased extension; two picks

@@ -125,7 +125,7 @@ namespace TvBroadcaster.App.Panels
                 // The deck is loaded before the view is built, so Deck.Song is this song when
                 // OpenSong and RefreshSlides read it; the clicked song always starts from its
                 // first position rather than keeping the old slide.
-                hit.Click += (_, _) => { Deck.Load(song, preserveSlide: false); OpenSong(song); };
+                hit.Click += (_, _) => { Deck.Load(song, reload: true); OpenSong(song); };
                 SongList.Children.Add(hit);
             }
         }
@@ -273,7 +273,7 @@ namespace TvBroadcaster.App.Panels
             lock (_studio.Store) _studio.Store.Songs.Insert(0, d);
             _studio.Store.Save();
             Song ns = SongBook.FromCustom(d);
-            Deck.Load(ns, preserveSlide: false);
+            Deck.Load(ns, reload: true);
             OpenSong(ns);
         }
 
@@ -293,7 +293,7 @@ namespace TvBroadcaster.App.Panels
             // The on-air state is read before reloading; if the song was live, the first reflowed
             // slide is put up, because the old index may point into different text.
             bool onAir = Deck.OnAir;
-            Deck.Load(s, preserveSlide: true);
+            Deck.Load(s, reload: true);
             if (onAir) Deck.Show(0);
             OpenSong(s);
         }

@@ -174,6 +174,14 @@ static class Ui                                                 // tiny XAML hel
         else e.DispatcherQueue.TryEnqueue(() => a());
     }
 
+    /// <summary>Runs <paramref name="act"/> on an object and hands the object back, so a control can be
+    /// filled in the middle of an initializer.</summary>
+    public static T Also<T>(this T self, Action<T> act)
+    {
+        act(self);
+        return self;
+    }
+
     /// <summary>Call after content <em>changes</em> (a selection) to pull it to the top. Do not call from
     /// loaders: scrolling the editor to a host's listing would hide the editor itself.</summary>
     public static void ScrollTo(ScrollViewer scroller, UIElement item) =>

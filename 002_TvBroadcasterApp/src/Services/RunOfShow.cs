@@ -81,7 +81,7 @@ public sealed class RunOfShow(StudioStore store, Graphics.GraphicsEngine graphic
             case CueKind.Verse when c.Verse is not null:
                 // The lyric line is cleared in the same update that puts the verse up, so there is
                 // no frame with both on screen.
-                graphics.Update(g => g with { Verse = c.Verse, VersePlacement = c.Placement, Lyric = null });
+                graphics.Update(g => g with { Verse = c.Verse, VersePlacement = c.Placement ?? TextPlacement.Full, Lyric = null });
                 break;
             case CueKind.Song:
                 var song = songs.Get(c.SongId);

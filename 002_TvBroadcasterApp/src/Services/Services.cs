@@ -17,6 +17,9 @@ using TvBroadcaster.Media.Engine;
 using TvBroadcaster.Media.Video;
 namespace TvBroadcaster.App.Services;
 
+/// <summary>What the programme shows: the switcher's cameras, the shared screen or the media deck.</summary>
+public enum Scene { Camera, Screen, Media }
+
 /// <summary>
 /// The studio: camera acquisition (at most one FFmpeg reader per physical device) fanned out to
 /// the compositor, the on-air compositor, the broadcast engine, and the audio engine.
@@ -440,6 +443,8 @@ public sealed class Studio : IAsyncDisposable
     }
 
 }
+
+public enum CueKind { LowerThird, Verse, Song, Ticker }
 
 public sealed class Cue
 {

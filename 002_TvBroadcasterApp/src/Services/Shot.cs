@@ -21,7 +21,7 @@ public sealed record Shot(
 {
     public CameraShot Layout => new(Arrangement, Corner, PipPercent);
     /// <summary>
-    /// For example, Main with slots [A,B], BottomRight and 28 gives "Main|A,B|BottomRight|28".
+    /// For example, Single with slots [A,B], BottomRight and 28 gives "Single|A,B|BottomRight|28".
     /// Record equality would compare the Slots list by reference, which is why this key exists.
     /// </summary>
     public string Key => $"{Arrangement}|{string.Join(",", Slots)}|{Corner}|{PipPercent}";

@@ -52,11 +52,11 @@ public sealed class StudioStore
     public bool DuckUnderVoice { get; set; }
 
     public List<string> ExtraCameras { get; set; } = new();
-    public CameraArrangement CameraArrangement { get; set; } = CameraArrangement.Pip;
+    public CameraArrangement CameraArrangement { get; set; } = CameraArrangement.PictureInPicture;
     public List<string> CameraSlots { get; set; } = new();
     public PipCorner PipCorner { get; set; }
     public int PipPercent { get; set; } = 28;
-    public TransitionKind Transition { get; set; } = TransitionKind.Fade;
+    public TransitionKind Transition { get; set; } = TransitionKind.Mix;
     public int TransitionMs { get; set; } = 1000;
     public bool PreviewFirst { get; set; }
 

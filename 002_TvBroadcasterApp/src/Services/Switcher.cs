@@ -24,7 +24,7 @@ public sealed class Switcher(Studio studio)
     public event Action? Changed;
 
     /// <summary>What is on air. Swapped whole and never edited in place, so the render thread gets a snapshot.</summary>
-    private Shot _program = new(CameraArrangement.Main, Array.Empty<string>(), PipCorner.BottomRight, 28);
+    private Shot _program = new(CameraArrangement.Single, Array.Empty<string>(), PipCorner.BottomRight, 28);
 
     /// <summary>The attached cameras, the main one first, duplicates dropped.</summary>
     public List<string> Cameras
@@ -41,7 +41,7 @@ public sealed class Switcher(Studio studio)
 
     /// <summary>How many camera pictures this arrangement shows with this many cameras.</summary>
     public static int SlotsFor(CameraArrangement a, int cameras) =>
-        Math.Min(cameras, a switch { CameraArrangement.Main => 1, CameraArrangement.Pip or CameraArrangement.SideBySide => 2, _ => 4 });
+        Math.Min(cameras, a switch { CameraArrangement.Single => 1, CameraArrangement.PictureInPicture or CameraArrangement.SideBySide => 2, _ => 4 });
 
     /// <summary>
     /// This Volatile.Read pairs with the Volatile.Write in Refresh, so a render thread sees the
@@ -76,7 +76,7 @@ public sealed class Switcher(Studio studio)
     {
         List<string> order = Order();
         CameraArrangement a = Store.CameraArrangement;
-        // Only the first SlotsFor cameras go on air. With two cameras in Main, only order[0] is
+        // Only the first SlotsFor cameras go on air. With two cameras in Single, only order[0] is
         // shown, and with no cameras the slots are empty.
         Volatile.Write(ref _program, new(a, order.Take(SlotsFor(a, order.Count)).ToList(), Store.PipCorner, Store.PipPercent));
         List<string> cams = Cameras;
@@ -102,7 +102,7 @@ public sealed class Switcher(Studio studio)
         // cameras that are both beyond the shown slots. Milliseconds are multiplied by 1000, so
         // 1000 ms becomes 1,000,000 in Clock.NowUs units.
         _move = kind == TransitionKind.Cut || ms <= 0 || from.Slots.Count == 0 || from.Key == Program.Key
-            || studio.Scene != SceneKind.Cameras ? null   // a dissolve comes off a live picture, not a plate
+            || studio.Scene != Scene.Camera ? null   // a dissolve comes off a live picture, not a plate
             : new(from, Clock.NowUs, ms * 1000L, kind);
         Changed?.Invoke();
     }
@@ -141,7 +141,7 @@ public sealed class Switcher(Studio studio)
     public void Cut() { if (PreviewCamera is { } p) Take(p, TransitionKind.Cut); }
 
     /// <summary>AUTO: the camera in Preview goes on air by the default transition, so it cannot pick cut.</summary>
-    public void Auto() { if (PreviewCamera is { } p) Take(p, Store.Transition == TransitionKind.Cut ? TransitionKind.Fade : Store.Transition); }
+    public void Auto() { if (PreviewCamera is { } p) Take(p, Store.Transition == TransitionKind.Cut ? TransitionKind.Mix : Store.Transition); }
 
     /// <summary>Put a camera at one slot, the assignment the drag and drop makes.</summary>
     public void SetSlot(int slot, string camera)
@@ -251,7 +251,7 @@ public sealed class Switcher(Studio studio)
             double t = (Clock.NowUs - m.StartUs) / (double)m.DurUs;
             // CompareExchange clears only this move, so a newer Move started by Apply in the
             // meantime is kept.
-            if (t >= 1 || studio.Scene != SceneKind.Cameras) Interlocked.CompareExchange(ref _move, null, m);
+            if (t >= 1 || studio.Scene != Scene.Camera) Interlocked.CompareExchange(ref _move, null, m);
             else
             {
                 // The outgoing picture is remade every second frame rather than on every one, which
