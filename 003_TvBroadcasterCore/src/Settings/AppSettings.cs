@@ -59,6 +59,9 @@ public sealed class AppSettings
     public bool RecordBroadcasts { get; set; }             // save a copy to disk (footage)
     public string? RecordingsFolder { get; set; }
 
+    /// <summary>Where the go-live checklist's connection test uploads to.</summary>
+    public string TestSpot { get; set; } = "https://tv.panel.example/api/app/speedtest";
+
     // ── Multistream (YouTube, Facebook, Twitch simultaneously) ──
     public List<Destination> Destinations { get; set; } = new();
 
