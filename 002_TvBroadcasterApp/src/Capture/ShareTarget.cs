@@ -1,6 +1,9 @@
 /*
- * Describes one monitor or window to share; nonzero Window means a window.
+ * Describes one monitor or window to share; nonzero Window means a window. Its Thumb is a preview
+ * picture, none unless one is given.
  */
+using Microsoft.UI.Xaml.Media;
+
 namespace TvBroadcaster.App.Capture;
 
 /// <summary>
@@ -13,4 +16,12 @@ public sealed record ShareTarget(
     nint Window)
 {
     public bool IsWindow => Window != 0;
+    /// <summary>A preview picture; the default, Width 0, is none, and the picker shows an icon.</summary>
+    public ShareThumb Thumb { get; init; }
+}
+
+/// <summary>A preview picture with its pixel size, shown wherever an ImageSource goes.</summary>
+public readonly record struct ShareThumb(ImageSource? Source, double Width, double Height)
+{
+    public static implicit operator ImageSource?(ShareThumb thumb) => thumb.Source;
 }
