@@ -16,7 +16,6 @@ using Windows.Storage.Pickers;
 using TvBroadcaster.Media;
 using TvBroadcaster.Media.Audio;
 using TvBroadcaster.Media.Video;
-using TvBroadcaster.Core.Mobile;
 using TvBroadcaster.App.Services;
 using TvBroadcaster.App.Panels;
 using Lib = Microsoft.UI.Xaml.Controls.Primitives;
@@ -280,7 +279,7 @@ public sealed partial class StudioPage
                     HorizontalContentAlignment = HorizontalAlignment.Left,
                 };
                 ToolTipService.SetToolTip(pairing, Lang.T("Show the pairing code"));
-                pairing.Click += async (_, _) => await ShowPhonePairingAsync(name);
+                pairing.Click += async (_, _) => await UseAPhoneAsCamera(name);
                 info = pairing;
             }
             Grid.SetColumn(info, 1);
@@ -354,7 +353,7 @@ public sealed partial class StudioPage
                 Text = Lang.F("Pairing code for {0}", n),
                 Icon = new FontIcon { Glyph = "\uED14" },   // QR code
             };
-            show.Click += async (_, _) => await ShowPhonePairingAsync(n);
+            show.Click += async (_, _) => await UseAPhoneAsCamera(n);
             menu.Items.Add(show);
         }
         menu.ShowAt(AddCameraButton);

@@ -26,19 +26,16 @@ using Microsoft.UI.Xaml.Shapes;
 using Microsoft.UI.Windowing;
 using Microsoft.UI.Input;
 using Windows.Graphics;
-using TvBroadcaster.App.Overlay;
 using TvBroadcaster.Media;
 using TvBroadcaster.Media.Video;
 
 using TvBroadcaster.App.Services;
-using TvBroadcaster.App.Utils;
 using TvBroadcaster.Core;
 using Windows.Devices.Pwm;
 using Windows.UI.Text;
 using static TvBroadcaster.App.Services.Lang;
 using static TvBroadcaster.App.Panels.Ui;
 using AutomationProperties = Microsoft.UI.Xaml.Automation.AutomationProperties;
-using Brushes = Microsoft.UI.Xaml.Media.Brushes;
 using Button = Microsoft.UI.Xaml.Controls.Button;
 using CheckBox = Microsoft.UI.Xaml.Controls.CheckBox;
 using ColumnDefinition = Microsoft.UI.Xaml.Controls.ColumnDefinition;
@@ -160,12 +157,12 @@ private void BuildCameraControls()
 				PcMute.Content = T(_studio.Audio.PcAudio.Muted ? "Muted" : "Mute");
 			};
 
-			// Stop sharing passes manual: true to StopShare.
+			// Stop sharing hands the programme back to the camera or the media.
 			SourceBoxHost.Content = Row(
 				Labeled("LAYOUT", layout),
 				Labeled("Include PC audio", pc),
-				IconText("\uE70F", "Change…", async (_, _) => await ShowShareDialogAsync(), "QuietButton"),
-				IconText("\uE71A", "Stop sharing", (_, _) => _studio.StopShare(manual: true), "QuietButton"));
+				IconText("\uE70F", "Change…", async (_, _) => await PickScreen(), "QuietButton"),
+				IconText("\uE71A", "Stop sharing", (_, _) => _studio.StopShare(switchScene: true), "QuietButton"));
 			SourceBoxActions.Content = FtbButton();
 		}
 

@@ -78,11 +78,14 @@ public sealed partial class StudioPage
         ProgramChip.Text = $"{Lang.T("PROGRAM")} {target.Encoding.Height}p{target.Encoding.Fps}";
 
         FillDevicePickers();
-        QualityChoice.SelectedIndex = _studio.Settings.FixedKbps > 0 ? 1 : 0;
+        // Each placement runs OnQuality, which saves what the pickers show, so the saved rate is
+        // read first and the rate is placed before the mode that reads it.
+        var fixedKbps = _studio.Settings.FixedKbps;
         // Known rates map to their picker positions. Any other value, including 0 for the
         // automatic choice, falls to index 2.
-        FixedPicker.SelectedIndex = _studio.Settings.FixedKbps switch
+        FixedPicker.SelectedIndex = fixedKbps switch
         { 800 => 0, 1500 => 1, 4000 => 3, 6000 => 4, _ => 2 };
+        QualityChoice.SelectedIndex = fixedKbps > 0 ? 1 : 0;
         FixedPicker.Visibility = _studio.Settings.FixedKbps > 0 ? Visibility.Visible : Visibility.Collapsed;
         AttachShowTools();
         _frameTimer.Start();
@@ -454,15 +457,22 @@ public sealed partial class StudioPage
             int index = i;
             Action pick = () => OnCameraKey(index);
             // Both the top-row and the keypad 1 to 9 keys map to indices 0 to 8.
-            AddKey(VirtualKey.Number1 + index, pick);
-            AddKey(VirtualKey.NumberPad1 + index, pick);
+            Global(VirtualKey.Number1 + index, pick);
+            Global(VirtualKey.NumberPad1 + index, pick);
         }
         // Cut and Auto do something only in preview-first mode, and the mode is checked when the
         // key is pressed.
-        AddKey(VirtualKey.C, () => { if (_studio.Store.PreviewFirst) _studio.Switcher.Cut(); });
-        AddKey(VirtualKey.A, () => { if (_studio.Store.PreviewFirst) _studio.Switcher.Auto(); });
+        Global(VirtualKey.C, () => { if (_studio.Store.PreviewFirst) _studio.Switcher.Cut(); });
+        Global(VirtualKey.A, () => { if (_studio.Store.PreviewFirst) _studio.Switcher.Auto(); });
         // The method group binds the Switcher instance that exists when the keys are added.
-        AddKey(VirtualKey.B, _studio.Switcher.ToggleBlack);
+        Global(VirtualKey.B, _studio.Switcher.ToggleBlack);
+    }
+
+    /// <summary>Keys 1 to 9: the camera with that number in the switcher's list, as its tile's click.</summary>
+    void OnCameraKey(int index)
+    {
+        var cams = _studio.Switcher.Cameras;
+        if (index < cams.Count) _studio.Switcher.Select(cams[index]);
     }
 
     /// <summary>The on air / preview mark each tile wears, and the handles to change it cheaply.</summary>

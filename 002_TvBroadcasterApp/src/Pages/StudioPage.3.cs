@@ -63,8 +63,6 @@ public sealed partial class StudioPage : Page
         grid.Children.Add(card);
     }
 
-    private sealed record TileParts(Border Frame, Border Pill, TextBlock PillText, TextBlock Cam);
-
     /// <summary>Asks before ending the broadcast on every destination.</summary>
     private async Task ConfirmEndBroadcastAsync()
     {
@@ -84,7 +82,7 @@ public sealed partial class StudioPage : Page
     }
 
     /// <summary>The post-broadcast card: time on air, peak viewers, reconnects and the saved recording.</summary>
-    private async void ShowBroadcastSummary(StreamStats s)
+    private async void ShowBroadcastSummary(StreamStats? s)
     {
         // With no recorded start time the duration shows as zero; clearing the field afterwards
         // keeps a later summary from reusing this start.

@@ -2,10 +2,10 @@
  * Drives the studio page's live status and broadcast controls. UpdateStatus rebuilds the meters,
  * badge, Go live button, network and stats text from _studio on every call. It starts the uptime
  * clock on the first on-air call, throttles viewer polls and dashboard heartbeats, and on the
- * first off-air call after being on air hands off to OnBroadcastEnded. Going live passes through a
- * checklist dialog whose primary button unlocks only after a passing upload test, then calls
- * GoLiveAsync. Ending asks for confirmation and calls StopAsync, so the next status call sees the
- * stream off air and shows the summary. The audio, quality, camera and microphone handlers write
+ * first off-air call after being on air hands off to ShowBroadcastSummary. Going live passes
+ * through a checklist dialog whose primary button unlocks only after a passing upload test, then
+ * calls GoLive. Ending asks for confirmation and calls EndBroadcastAsync, so the next status call
+ * sees the stream off air and shows the summary. The audio, quality, camera and microphone handlers write
  * straight into the studio's buses and settings, saving settings on each change.
  */
 using System;
@@ -19,7 +19,7 @@ using Microsoft.UI.Xaml.Media.Imaging;
 using Windows.Storage.Streams;
 using TvBroadcaster.App.Services;
 using TvBroadcaster.Media.Audio;
-using TvBroadcaster.Media.Capture;
+using TvBroadcaster.Media.Network;
 using TvBroadcaster.Media.Engine;
 
 namespace TvBroadcaster.App.Pages;
@@ -62,15 +62,15 @@ public sealed partial class StudioPage : Page
 			// _liveSince set here means the previous call was on air, so this fires once per
 			// broadcast, unless _countingDown is set. It may receive null stats if the engine is
 			// gone.
-			if (_liveSince is not null && !_countingDown) OnBroadcastEnded(s);
+			if (_liveSince is not null && !_countingDown) ShowBroadcastSummary(s);
 			SetOffAir();
 			UpdateDestinations(null); UpdateStreamStats(null);
 			return;
 		}
 
 		// Only the first on-air call sets this, so uptime includes time spent connecting or
-		// reconnecting.
-		_liveSince ??= DateTime.UtcNow;
+		// reconnecting; it also starts this broadcast's peak afresh.
+		if (_liveSince is null) { _liveSince = DateTime.UtcNow; _peakViewers = null; }
 		var uptime = DateTime.UtcNow - _liveSince.Value;
 		var live = s.State == StreamState.Live;
 
@@ -199,9 +199,9 @@ public sealed partial class StudioPage : Page
 		panel.Children.Add(Check(Lang.T("TV channel"), target.Name, true));
 		// The first four rows are always marked as passing; only the connection row below can show
 		// a warning.
-		panel.Children.Add(Check(Lang.T("Picture source"), _studio.Engine?.SourceReason ?? Lang.T("need one"), true));
+		panel.Children.Add(Check(Lang.T("Picture source"), SourceChip.Text, true));
 		panel.Children.Add(Check(Lang.T("Camera"), _studio.Camera is { } cam ? cam.Device : Lang.T("not found"), true));
-		panel.Children.Add(Check(Lang.T("Audio"), _studio.Audio.Mic.Available ? Lang.T("Microphone on") : Lang.T("no microphone"), true));
+		panel.Children.Add(Check(Lang.T("Audio"), _studio.Audio.Mic.HasSource ? Lang.T("Microphone on") : Lang.T("no microphone"), true));
 
 		// Connection quality — the one check that can back you off into a warning.
 		var state = Check(Lang.T("Viewers' connection"), Lang.T("Not tested yet"), true);
@@ -221,7 +221,7 @@ public sealed partial class StudioPage : Page
 				double mbps = await NetworkCheck.MeasureUploadAsync(spot);
 				// Requires 25% headroom over the target bitrate, rounded up. At 2500 kbps, 1.25 ×
 				// 2.5 = 3.125, so 4 Mbps is needed.
-				int need = (int)Math.Ceiling(1.25 * _studio.Target.Encoding.Kbps / 1000.0);
+				int need = (int)Math.Ceiling(1.25 * _studio.Target.Encoding.VideoKbps / 1000.0);
 				good = mbps >= need;
 				detail = Lang.F("{0} Mbps available · need ~{1}", Math.Round(mbps, 1), need);
 			}
@@ -243,13 +243,9 @@ public sealed partial class StudioPage : Page
 		var result = await dialog.ShowAsync();
 		if (result != ContentDialogResult.Primary) return;
 
-		// If GoLiveAsync returns false, the studio's last error is shown, or a generic message
-		// when none is set.
-		var ok = await _studio.GoLiveAsync();
-		if (!ok)
-		{
-			Toast(_studio.LastError ?? Lang.T("Could not go live."), danger: true);
-		}
+		// A refusal, such as a channel with no stream server or key yet, is shown as it is.
+		try { _studio.GoLive(); }
+		catch (Exception ex) { ShowToast(ex.Message); }
 	}
 
 	/// <summary>One checklist row.</summary>
@@ -278,81 +274,7 @@ public sealed partial class StudioPage : Page
 			Content = Lang.T("Viewers will see the channel go off air."),
 			PrimaryButtonText = Lang.T("End broadcast"), CloseButtonText = Lang.T("Keep going"), DefaultButton = ContentDialogButton.Close,
 		}.ShowAsync() == ContentDialogResult.Primary)
-			await _studio.StopAsync();
-	}
-
-	/// <summary>
-	/// Called from UpdateStatus when the stream leaves the air. Clearing _liveSince first stops
-	/// later status calls from opening the summary again while this dialog is still showing.
-	/// </summary>
-	private async void OnBroadcastEnded(StreamStats? s)
-	{
-		var since = _liveSince ?? DateTime.UtcNow;
-		_liveSince = null;
-		// A failed stream gets only an error toast and no feedback dialog.
-		if (s is { State: StreamState.Failed })
-		{
-			Toast(Lang.F("Stopped unexpectedly{0}. Go live again to resume.", s.Error is { Length: > 0 } e ? $" — {e}" : ""), danger: true);
-			return;
-		}
-		// Without a feedback address only a short toast appears.
-		if (Settings.Feedback is not { Length: > 0 }) { Toast(Lang.T("Broadcast ended.")); return; }
-
-		// Headline facts — how long, how far viewership reached.
-		var uptime = TimeSpan.FromTicks((DateTime.UtcNow - since).Ticks);
-		var list = new StackPanel { Spacing = 14 };
-		var head = new Grid { ColumnSpacing = 18 };
-		head.ColumnDefinitions.Add(new() { Width = new GridLength(1, GridUnitType.Star) });
-		head.ColumnDefinitions.Add(new() { Width = new GridLength(1, GridUnitType.Star) });
-		// AddStat is called with values first and labels second for each column. The format gives,
-		// for example, "1h 05m 09s".
-		AddStat(head, 0, uptime.ToString(@"h\h\ mm\m\ ss\s"));
-		AddStat(head, 1, _peakViewers is { } p ? $"{p:N0}" : "—");
-		AddStat(head, 0, Lang.T("On air for"), label: true);
-		AddStat(head, 1, Lang.T("Peak viewers"), label: true);
-		list.Children.Add(head);
-
-		// This row appears only when the count is above zero.
-		int longTail = Studio.DirectPeopleReached(s);
-		if (longTail > 0)
-			list.Children.Add(new Border
-			{
-				Background = B("Surface3Brush"), CornerRadius = new CornerRadius(12), Padding = new Thickness(14, 12, 14, 12),
-				Child = new TextBlock { Text = Lang.F("Another {0} people reached TV channels directly.", longTail), TextWrapping = TextWrapping.Wrap },
-			});
-
-		list.Children.Add(new TextBlock { Text = Lang.T("Rate the stream quality"), FontWeight = Microsoft.UI.Text.FontWeights.Medium });
-		var stars = new RadioButtons { FlowDirection = FlowDirection.LeftToRight };
-		for (int i = 1; i <= 5; i++)
-			stars.Items.Add(new RadioButton { Content = "★".PadLeft(i, '★'), Padding = new Thickness(0, 0, 4, 0) });
-		list.Children.Add(stars);
-
-		list.Children.Add(new TextBlock { Text = Lang.T("Anything we should know? (optional)"), FontWeight = Microsoft.UI.Text.FontWeights.Medium });
-		var note = new TextBox { AcceptsReturn = true, TextWrapping = TextWrapping.Wrap, MinHeight = 80 };
-		list.Children.Add(note);
-
-		// The support link joins the feedback address with an escaped channel id, or an empty one
-		// when no target is set.
-		var help = new HyperlinkButton { Content = Lang.T("Talk to ALVOLOR support →"), NavigateUri = new($"{Settings.Feedback}catch-protocol/support/?source=broadcaster&ch={Uri.EscapeDataString(_studio.Target?.ChannelId ?? "")}") };
-		list.Children.Add(help);
-
-		if (await new ContentDialog
-		{
-			XamlRoot = XamlRoot, Title = Lang.T("How did that go?"), Content = new ScrollViewer { Content = list },
-			PrimaryButtonText = Lang.T("Send feedback"), CloseButtonText = Lang.T("No thanks"),
-		}.ShowAsync() == ContentDialogResult.Primary)
-		{
-			// Only a non-empty note is sent; a star rating with no text sends nothing.
-			var text = note.Text.Trim(); if (text.Length == 0) return;
-			// With no star chosen, IndexOf finds no match and returns -1, so the rating sent is 0.
-			await _studio.Api.SendFeedbackAsync(new
-			{
-				kind = "feedback",
-				rating = 1 + Array.IndexOf(stars.Items.Cast<RadioButton>().ToArray(), stars.Items.Cast<RadioButton>().FirstOrDefault(r => r.IsChecked == true)),
-				message = text, channelId = _studio.Target?.ChannelId, channelName = _studio.Target?.Name,
-			});
-			Toast(Lang.T("Thanks for the feedback."));
-		}
+			await _studio.EndBroadcastAsync();
 	}
 
 	// ── Audio ─────────────────────────────────────────────────────────────────

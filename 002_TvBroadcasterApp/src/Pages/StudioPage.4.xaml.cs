@@ -11,13 +11,9 @@ using Microsoft.UI.Xaml.Shapes;
 using Microsoft.UI.Xaml.Input;
 using TvBroadcaster.App.Panels;
 using TvBroadcaster.App.Services;
-using TvBroadcaster.App.Stage;
 using TvBroadcaster.Core;
-using TvBroadcaster.App.Controls;
-using TvBroadcaster.Media.Collaboration;
 using TvBroadcaster.Media.Network;
 using TvBroadcaster.Media.Video;
-using DialogButton = TvBroadcaster.App.Services.DialogButton;
 
 namespace TvBroadcaster.App.Pages;
 

@@ -1,7 +1,7 @@
 /*
  * Builds two studio dialogs in code. UseAPhoneAsCamera reads the PC's network addresses and shows
- * a QR code of a pairing link with numbered steps. While the dialog is open it polls the studio's
- * phone link every 400 ms, so a coloured dot and a status line follow pairing and connection;
+ * a QR code of a pairing link with numbered steps. While the dialog is open it polls the phone
+ * camera every 400 ms, so a coloured dot and a status line follow pairing and connection;
  * choosing the secondary button removes that phone camera. PickScreen lists shareable screens and
  * windows and lets the user pick one, a layout and whether PC audio is included. It then writes
  * the audio choice back to the mute button and starts sharing through the studio. Both rely on
@@ -122,27 +122,26 @@ public sealed partial class StudioPage : Page
             // Holds whether the previous Watch call saw the link paired (it is set from paired,
             // not from live).
             var wasConnected = false;
-            // The link is looked up by name on every call, so it is null until the phone pairs.
-            // States rank live over paired over waiting. For example, a link with Paired true and
-            // IsConnected false gives a gold dot and the link's own message, or the default paired
-            // text when that message is null.
+            // The phone camera is looked up by name on every call, so a removed one reads as
+            // waiting. States rank live over paired over waiting: a camera with pictures is live,
+            // one no longer listening for its phone is paired. For example, a paired camera gives
+            // a gold dot and its own error, or the default paired text when it has none.
             void Watch()
             {
-                var link = _studio.PhoneCameraLinkFor(name);
-                bool live = link is not null && link.State.IsConnected;
-                bool paired = link is not null && link.State.Paired;
+                var phone = _studio.FindCamera(name);
+                bool live = phone is not null && phone.Connected;
+                bool paired = phone is not null && !phone.Waiting;
                 dot.Fill = Ui.B(live ? "GreenBrush" : paired ? "GoldBrush" : "MuteBrush");
                 status.Text = Lang.T(live ? "Connected. It will show on air when you start a camera on the phone." :
-                    paired ? (link!.State.Message ?? "Paired. Choose the camera option on the phone to go live.") :
+                    paired ? (phone!.Error ?? "Paired. Choose the camera option on the phone to go live.") :
                     "Waiting for the phone.");
                 // The phone never casts on its own: someone has to turn the camera on there too. If
                 // it pairs and then sits here, say what is missing instead of leaving a dialog doing
                 // nothing at all.
                 if (paired && !wasConnected)
-                    Panels.Ui.Banner(
+                    ShowToast(
                         Lang.T("Paired. Now open the camera on the phone:") + "\n" +
-                        Lang.T("tap the menu (the three lines), \"Allow camera and microphone\", then \"START CASTING\". It also picks up \"Send to TV Broadcaster\" on a video you are watching."),
-                        true);
+                        Lang.T("tap the menu (the three lines), \"Allow camera and microphone\", then \"START CASTING\". It also picks up \"Send to TV Broadcaster\" on a video you are watching."));
                 // With paired stored here, the banner is raised once per pairing. On the next tick
                 // paired and wasConnected are both true, so it stays quiet unless the link first
                 // drops back to unpaired.
@@ -155,21 +154,22 @@ public sealed partial class StudioPage : Page
             steps.Children.Add(new Border { Padding = new Thickness(12, 8, 12, 8), CornerRadius = new CornerRadius(8),
                 Background = Ui.B("Surface2Brush"), Child = statusRow });
 
-            (int Status, string Detail, string? Note) firewall = (0, "", null);
-            // Runs the firewall step and PhoneCamera.Apply with the studio and Guard, then calls
-            // Watch at once so the status does not wait up to 400 ms for the next tick.
-            void AddFirewallRule()
-            {
-                firewall = PhoneCamera.AllowThroughFirewall();
-                PhoneCamera.Apply(_studio, Guard);
-                Watch();
-            }
-
             var how = new StackPanel { Spacing = 8 };
             how.Children.Add(new TextBlock { Text = Lang.T("Both devices must be on the same Wi-Fi (not mobile data or a guest network). If Windows asked about the firewall, choose Allow."),
                                TextWrapping = TextWrapping.Wrap, FontSize = 13.5, Foreground = Ui.B("MuteBrush") });
             // Starts collapsed, so it takes no space in the expander.
             var firewallNote = new TextBlock { FontSize = 13.5, TextWrapping = TextWrapping.Wrap, Visibility = Visibility.Collapsed };
+            // Runs the firewall step and shows how it went in the note, then calls Watch at once
+            // so the status does not wait up to 400 ms for the next tick.
+            void AddFirewallRule()
+            {
+                var allowed = AllowThroughFirewall();
+                firewallNote.Text = Lang.T(allowed ? "The firewall now lets the phone cameras in."
+                    : "The firewall rule wasn't added. Allow the prompt from Windows, or add it as an administrator.");
+                firewallNote.Foreground = Ui.B(allowed ? "GoodBrush" : "WarnBrush");
+                firewallNote.Visibility = Visibility.Visible;
+                Watch();
+            }
             // Every click runs AddFirewallRule again; the handler ignores its arguments.
             var addRule = Ui.Quiet("Allow through firewall", (_, _) => AddFirewallRule());
             addRule.HorizontalAlignment = HorizontalAlignment.Left;
@@ -320,6 +320,16 @@ public sealed partial class StudioPage : Page
                 list.Children.Add(item);
             }
             MarkPicked(list);
+        }
+        // The target picked so far, the first screen to begin with, wears the same gold as a
+        // clicked one.
+        void MarkPicked(StackPanel shown)
+        {
+            foreach (var b in shown.Children.OfType<Button>().Where(b => Equals(b.Tag, picked)))
+            {
+                b.Background = Ui.B("GoldBrush");
+                b.Foreground = Ui.B("Surface2Brush");
+            }
         }
         // The first fill shows screens, matching the tab selected at index 0.
         Fill(screens);

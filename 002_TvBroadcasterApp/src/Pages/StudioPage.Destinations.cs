@@ -85,7 +85,7 @@ public sealed partial class StudioPage
 			{
 				TargetState.Live => ("Live", "GoodBrush"),
 				TargetState.Failed => ("Failed", "LiveBrush"),
-				TargetState.Reconnecting => ("Retrying", "WarnBrush"),
+				TargetState.Retrying => ("Retrying", "WarnBrush"),
 				_ => ("Connecting", "WarnBrush")
 			};
 			controls.Children.Add(new Border
@@ -120,7 +120,7 @@ public sealed partial class StudioPage
 			// disabled while there is no key, so a keyless destination can't be turned on.
 			var toggle = new ToggleSwitch
 			{ IsOn = d.Enabled && on, OnContent = "", OffContent = "", MinWidth = 0, IsEnabled = on };
-			toggle.AutomationName((d.Kind == "custom" ? d.Name : "Stream to " + d.Name) + " on or off");
+			Ui.AutomationName(toggle, (d.Kind == "custom" ? d.Name : "Stream to " + d.Name) + " on or off");
 			ToolTipService.SetToolTip(toggle,
 				on ? (d.Enabled ? "On: goes live with you" : "Off") : "Add the stream key first");
 			// Saves the flag, then clears the cached key so UpdateDestinations rebuilds the rows;
@@ -130,11 +130,11 @@ public sealed partial class StudioPage
                 _studio.SetDestinationEnabled(dest, toggle.IsOn);
                 _destinationsKey = null;
                 var stats = _studio.Engine?.Stats;
-                UpdateDestinations(stats is { State: not StreamState.Idle } ? stats : null);
+                UpdateDestinations(stats is { State: not StreamState.Off } ? stats : null);
             };
 			var key_btn = new Button { Content = on ? "Edit" : "Add key", Padding = new Thickness(10, 4, 10, 4),
 				Style = (Style)Application.Current.Resources["QuietButton"] };
-			key_btn.AutomationName((on ? "Edit " : "Add key for ") + d.Name);
+			Ui.AutomationName(key_btn, (on ? "Edit " : "Add key for ") + d.Name);
 			key_btn.Click += async (_, _) => await EditDestinationAsync(dest);
 			controls.Children.Add(key_btn);
 			controls.Children.Add(toggle);
@@ -181,7 +181,7 @@ public sealed partial class StudioPage
 	// ---- healthy / slow / poor ----
 	void UpdateStreamStats(StreamStats? s)
 	{
-		if (s is null || s.State == StreamState.Idle)
+		if (s is null || s.State == StreamState.Off)
 		{
 			// With no stats or an idle stream, all four readouts reset to a dash and the upload
 			// colour goes back to plain ink.
@@ -243,5 +243,5 @@ public sealed partial class StudioPage
 	/// A change in graphics, lyrics or the show rebuilds both the cue strip and the signal path,
 	/// routed through OnUi.
 	/// </summary>
-	void OnShowChanged() => this.OnUi(() => { BuildCueStrip(); UpdateSignalPath(); });
+	void OnShowChanged() => Ui.OnUi(this, () => { BuildCueStrip(); UpdateSignalPath(); });
 }

@@ -18,7 +18,6 @@ using Microsoft.UI.Xaml.Input;
 using Microsoft.UI.Xaml.Media;
 using Microsoft.UI.Xaml.Media.Imaging;
 using TvBroadcaster.App.Services;
-using TvBroadcaster.Core.Native;
 
 namespace TvBroadcaster.App.Pages;
 
@@ -222,11 +221,11 @@ public sealed partial class StudioPage
 		// Hidden placement keeps the accelerator hints out of tooltips on the page.
 		KeyboardAcceleratorPlacementMode = KeyboardAcceleratorPlacementMode.Hidden;
 		foreach (var key in new[] { Windows.System.VirtualKey.Space, Windows.System.VirtualKey.Right, Windows.System.VirtualKey.PageDown })
-			nk(key, _studio.Lyrics.Next);
+			Accel(key, _studio.Lyrics.Next);
 		// Backspace, Left and Page Up go to Lyrics.Previous.
 		foreach (var key in new[] { Windows.System.VirtualKey.Back, Windows.System.VirtualKey.Left, Windows.System.VirtualKey.PageUp })
-			nk(key, _studio.Lyrics.Previous);
-		nk(Windows.System.VirtualKey.Escape, _studio.Lyrics.Hide);
+			Accel(key, _studio.Lyrics.Previous);
+		Accel(Windows.System.VirtualKey.Escape, _studio.Lyrics.Hide);
 		var record = new KeyboardAccelerator
 		{
 			Key = Windows.System.VirtualKey.R, Modifiers = Windows.System.VirtualKeyModifiers.Control

@@ -14,7 +14,6 @@ using Microsoft.UI.Xaml.Shapes;
 using Microsoft.UI.Xaml.Input;
 using TvBroadcaster.App.Panels;
 using TvBroadcaster.Core;
-using TvBroadcaster.Media.Collaboration;
 using TvBroadcaster.Media.Network;
 using TvBroadcaster.Media.Video;
 
@@ -25,7 +24,7 @@ public sealed partial class StudioPage
     private static readonly int[] Speeds = [500, 1000, 2000];
     private static readonly int[] PipSizes = [20, 28, 36];
     private static readonly PipCorner[] Corners =
-        [PipCorner.BottomRight, PipCorner.BottomLeft, PipCorner.TopRight, PipCorner.TopLeft];
+        [PipCorner.TopLeft, PipCorner.TopRight, PipCorner.BottomLeft, PipCorner.BottomRight];
 
     private void SetScreenLayout(int i)
     {

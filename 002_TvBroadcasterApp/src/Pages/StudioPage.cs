@@ -9,7 +9,6 @@
 using System.Diagnostics;
 using Microsoft.UI.Xaml.Controls;
 using Microsoft.UI.Xaml.Media;
-using TvBroadcaster.App.Behaviors;
 using TvBroadcaster.App.Panels;
 using TvBroadcaster.App.Services;
 using TvBroadcaster.Core.Settings;
@@ -81,22 +80,18 @@ public sealed partial class StudioPage
 
     async void OnRecord(object sender, Microsoft.UI.Xaml.RoutedEventArgs e)
     {
-        // After toggling, a studio that is no longer recording means this click stopped a
-        // recording.
-        _studio.ToggleRecord();
-        if (!_studio.IsRecording)
+        // A click stops a running recording, or starts one.
+        if (_studio.IsRecording) { await _studio.StopRecordingAsync(); return; }
+        try { await _studio.StartRecordingAsync(); }
+        catch (Exception ex) { ShowToast(ex.Message); return; }
+        // ffmpeg may reject the encoder a second after it was accepted — say so,
+        // and do not bill the failure against the disk.
+        await Task.Delay(1500);
+        if (_studio.Engine?.RecordingError is { } error)
         {
-            // ffmpeg may reject the encoder a second after it was accepted — say so,
-            // and do not bill the failure against the disk.
-            await Task.Delay(1500);
-            if (_studio.Engine?.RecordingError is { } error)
-            {
-                // When the engine reports an error, the recording is toggled again and the error
-                // is shown instead of adding the file to the clip history.
-                _studio.ToggleRecord();
-                ShowToast(error);
-            }
-            else if (_studio.RecordingFile is { } file) UiHistory.AddClip(file);
+            // The failed recording is stopped again and the error is shown.
+            await _studio.StopRecordingAsync();
+            ShowToast(error);
         }
     }
 
@@ -247,19 +242,7 @@ public sealed partial class StudioPage
     {
         // While a share is running, the share button stops it instead of opening the picker.
         if (_studio.Screen is not null) { _studio.StopShare(true); return; }
-        await ShowShareDialogAsync();
-    }
-
-    // ── Share screen ─────────────────────────────────────────────────────
-
-    async Task ShowShareDialogAsync()
-    {
-        // A null result means the dialog was dismissed without a choice.
-        var choice = await new ShareWindow().ShowAsync();
-        if (choice is null) return;
-        // A display choice takes precedence over a window choice when both are set.
-        if (choice.Value.Display is { } display) _studio.StartShareDisplay(display.Handle, display.Name, choice.Value.App);
-        else if (choice.Value.Window is { } window) _studio.StartShareWindow(window);
+        await PickScreen();
     }
 
     /// <summary>
@@ -353,7 +336,7 @@ public sealed partial class StudioPage
         var (dot, suffix) = st?.State switch
         {
             TargetState.Live => ("GoodBrush", ""),
-            TargetState.Reconnecting => ("WarnBrush", " · retrying"),
+            TargetState.Retrying => ("WarnBrush", " · retrying"),
             TargetState.Failed => ("LiveBrush", " · failed"),
             TargetState.Connecting => ("WarnBrush", " · connecting"),
             _ => ("MuteBrush", ""),

@@ -106,7 +106,7 @@ public sealed partial class StudioPage : Page
             // CreateDirectory does nothing when the folder exists, and it makes opening work
             // before any recording has been made.
             Directory.CreateDirectory(_studio.RecordingsFolder);
-            Support.Open(new Uri(_studio.RecordingsFolder));
+            System.Diagnostics.Process.Start("explorer.exe", "\"" + _studio.RecordingsFolder + "\"");
         }
         catch (Exception ex)
         {
@@ -180,7 +180,7 @@ public sealed partial class StudioPage : Page
         // The camera is added before pairing starts, and its returned name is passed to the
         // pairing dialog.
         var name = _studio.AddPhoneCamera();
-        await ShowPhonePairingAsync(name);
+        await UseAPhoneAsCamera(name);
     }
 
     /// <summary>
