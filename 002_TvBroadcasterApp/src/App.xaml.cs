@@ -67,7 +67,7 @@ public partial class App : Application
             await Updater.OfferAsync(frame.XamlRoot);
         }
 
-        Main.Closed += OnClosed;
+        Main.AppWindow.Closing += OnClosing;
         Main.Activate();
     }
 
@@ -94,10 +94,10 @@ public partial class App : Application
     /// The first close is held until the studio has saved its file and finished any recording;
     /// then the window closes for real.
     /// </summary>
-    private async void OnClosed(object sender, WindowEventArgs e)
+    private async void OnClosing(Microsoft.UI.Windowing.AppWindow sender, Microsoft.UI.Windowing.AppWindowClosingEventArgs e)
     {
         if (_closedDown) return;
-        e.Handled = true;
+        e.Cancel = true;
         try { await Studio.Current.DisposeAsync(); }
         catch (Exception ex) { Log("Closing the studio: " + ex.Message); }
         _closedDown = true;
