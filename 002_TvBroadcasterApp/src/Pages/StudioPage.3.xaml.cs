@@ -5,8 +5,8 @@
  * first off-air call after being on air hands off to ShowBroadcastSummary. Going live passes
  * through a checklist dialog whose primary button unlocks only after a passing upload test, then
  * calls GoLive. Ending asks for confirmation and calls EndBroadcastAsync, so the next status call
- * sees the stream off air and shows the summary. The audio, quality, camera and microphone handlers write
- * straight into the studio's buses and settings, saving settings on each change.
+ * sees the stream off air and shows the summary. The audio, quality, camera and microphone
+ * handlers write straight into the studio's buses and settings, saving settings on each change.
  */
 using System;
 using System.Linq;
