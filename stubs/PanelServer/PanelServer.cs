@@ -5,7 +5,7 @@
  * folders) and the Windows release, listens on 127.0.0.1, and keeps what changes in memory and in
  * a data folder: bearer tokens, each channel's live state from its heartbeats, and uploads, whose
  * chunks are stored per fingerprint at the offset given until finalize moves the file into
- * library/<channel>/<folder>.
+ * library/<channel>/<folder>, making the folder.
  */
 using System.Collections.Concurrent;
 using System.Security.Cryptography;
@@ -118,7 +118,11 @@ public static class PanelServer
         });
 
         api.MapPost("/channels/{id}/upload/init", (HttpContext http, string id, JsonObject body) =>
-            Guard(http, id, out _) ?? Results.Json(new JsonObject { ["received"] = Received(body["fingerprint"]!.ToString()) }));
+        {
+            if (Guard(http, id, out var c) is { } refused) return refused;
+            if (c["uploads_allowed"]?.GetValue<bool>() == false) return Error(403, "This channel doesn't take uploads.");
+            return Results.Json(new JsonObject { ["received"] = Received(body["fingerprint"]!.ToString()) });
+        });
 
         api.MapPost("/channels/{id}/upload/chunk", async (HttpContext http, string id) =>
         {
@@ -140,10 +144,14 @@ public static class PanelServer
 
         api.MapPost("/channels/{id}/upload/finalize", (HttpContext http, string id, JsonObject body) =>
         {
-            if (Guard(http, id, out var c) is { } refused) return refused;
+            if (Guard(http, id, out _) is { } refused) return refused;
             var fingerprint = body["fingerprint"]!.ToString();
             var folder = body["folder"]?.ToString() ?? "";
-            if (c["media_folders"] is not JsonArray folders || !folders.Any(f => f!.ToString() == folder))
+            // Folders are "/"-rooted in the channel's library ("/" is its top); a new one is made,
+            // but none may lead out of the library.
+            var library = Path.GetFullPath(Path.Combine(dataDir, "library", id));
+            var dir = Path.GetFullPath(Path.Combine(library, folder.TrimStart('/')));
+            if (dir != library && !dir.StartsWith(library + Path.DirectorySeparatorChar))
                 return Error(422, $"There is no folder \"{folder}\".");
             lock (uploads.GetOrAdd(fingerprint, _ => new object()))
             {
@@ -151,7 +159,6 @@ public static class PanelServer
                 if (held != body["size"]!.GetValue<long>())
                     return Results.Json(new JsonObject { ["message"] = "The upload isn't complete.", ["received"] = held }, statusCode: 409);
                 var name = Path.GetFileName(body["name"]!.ToString());
-                var dir = Path.Combine(dataDir, "library", id, folder);
                 Directory.CreateDirectory(dir);
                 File.Move(PartialPath(fingerprint), Path.Combine(dir, name), overwrite: true);
                 return Results.Json(new JsonObject { ["name"] = name });

@@ -99,7 +99,7 @@ public class PanelTests(PanelFixture panel) : IClassFixture<PanelFixture>
     }
 
     [Fact]
-    public async Task Upload_ResumesFromThePanel_ResyncsAfter409_AndLandsInItsFolder()
+    public async Task Upload_ResumesFromThePanel_ResyncsAfter409_AndLandsInTheAppsFolders()
     {
         var api = await SignedInAsync();
         var dir = Directory.CreateTempSubdirectory().FullName;
@@ -111,7 +111,7 @@ public class PanelTests(PanelFixture panel) : IClassFixture<PanelFixture>
         var fingerprint = Fingerprint("7", first, bytes.Length);
         await SendChunkAsync(api, panel.Url, fingerprint, 0, bytes[..1_000_000]);
         var reports = new List<long>();
-        Assert.Equal("sermon.mp4", await api.UploadMediaAsync("7", first, "Sermons", new Inline(reports.Add), default));
+        Assert.Equal("sermon.mp4", await api.UploadMediaAsync("7", first, "/Sermons", new Inline(reports.Add), default));
         Assert.Equal(new long[] { 1_000_000, 1_000_000 + 4 * 1024 * 1024, bytes.Length }, reports);   // 4 MiB chunks
         Assert.Equal(bytes, File.ReadAllBytes(Path.Combine(panel.Data, "library", "7", "Sermons", "sermon.mp4")));
 
@@ -121,13 +121,21 @@ public class PanelTests(PanelFixture panel) : IClassFixture<PanelFixture>
         var song = RandomNumberGenerator.GetBytes(30_000);
         File.WriteAllBytes(second, song);
         reports.Clear();
-        await api.UploadMediaAsync("7", second, "Music", new Inline(n =>
+        await api.UploadMediaAsync("7", second, "/" + "Sunday services", new Inline(n =>
         {
             if (reports.Count == 0) SendChunkAsync(api, panel.Url, Fingerprint("7", second, song.Length), 0, song[..10_000]).GetAwaiter().GetResult();
             reports.Add(n);
         }), default);
         Assert.Equal(new long[] { 0, 10_000, 30_000 }, reports);
-        Assert.Equal(song, File.ReadAllBytes(Path.Combine(panel.Data, "library", "7", "Music", "hymn.mp3")));
+        Assert.Equal(song, File.ReadAllBytes(Path.Combine(panel.Data, "library", "7", "Sunday services", "hymn.mp3")));
+
+        // "/" is the library's top; a folder out of the library and a channel without uploads are refused.
+        Assert.Equal("hymn.mp3", await api.UploadMediaAsync("7", second, "/", null, default));
+        Assert.True(File.Exists(Path.Combine(panel.Data, "library", "7", "hymn.mp3")));
+        var escape = await Assert.ThrowsAsync<PanelException>(() => api.UploadMediaAsync("7", second, "/../../..", null, default));
+        Assert.Equal(HttpStatusCode.UnprocessableEntity, escape.Status);
+        var closed = await Assert.ThrowsAsync<PanelException>(() => api.UploadMediaAsync("9", second, "/", null, default));
+        Assert.Equal("This channel doesn't take uploads.", closed.Message);
     }
 
     static string Fingerprint(string channel, string path, long size) =>
@@ -138,7 +146,7 @@ public class PanelTests(PanelFixture panel) : IClassFixture<PanelFixture>
     {
         var api = await SignedInAsync();
         var folders = await api.MediaFoldersAsync("7", default);
-        Assert.Equal(["Sermons", "Music"], folders!.Value.Folders);
+        Assert.Equal(["/", "/recordings", "/Sermons"], folders!.Value.Folders);
         Assert.True(folders.Value.Uploads);
         Assert.Null(await api.MediaFoldersAsync("9", default));
 

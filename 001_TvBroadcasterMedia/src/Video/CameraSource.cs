@@ -261,7 +261,8 @@ public sealed unsafe partial class CameraSource : IDisposable
             {
                 Waiting = true;
                 context = OpenPhone();
-                Waiting = false;
+                // Only a phone whose stream opened stops waiting; a failed listen still waits.
+                Waiting = context == null;
             }
             else
             {
@@ -342,7 +343,6 @@ public sealed unsafe partial class CameraSource : IDisposable
         finally
         {
             _connected = false;
-            Waiting = false;
             if (frame != null) ffmpeg.av_frame_free(&frame);
             if (packet != null) ffmpeg.av_packet_free(&packet);
             if (sws != null) ffmpeg.sws_freeContext(sws);

@@ -68,8 +68,10 @@ public sealed class ScreenSource : IDisposable
     {
         lock (_gate)
         {
+            // After Dispose the pool is closed: no frame is taken from it.
+            if (_pool is null) return;
             using var frame = pool.TryGetNextFrame();
-            if (frame is null || _pool is null) return;
+            if (frame is null) return;
             // A window resized since the pool was made: the pool follows it from the next frame.
             if (frame.ContentSize.Width != _size.Width || frame.ContentSize.Height != _size.Height)
             {
@@ -107,6 +109,8 @@ public sealed class ScreenSource : IDisposable
 
     public void Dispose()
     {
+        // A source no longer shown can't report its window closing (it may be another share's).
+        Interlocked.Exchange(ref _closed, 1);
         lock (_gate)
         {
             if (_pool is not null) _pool.FrameArrived -= OnFrameArrived;

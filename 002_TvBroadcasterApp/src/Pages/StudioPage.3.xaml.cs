@@ -350,8 +350,8 @@ public sealed partial class StudioPage : Page
 
 	private void OnSwitchChannel(object sender, RoutedEventArgs e)
 	{
-		// Switching channels is blocked while live.
-		if (_studio.IsLive) return;
+		// Switching channels is blocked while live or recording, as on the Settings page.
+		if (_studio.IsLive || _studio.IsRecording) return;
 		// Back to wherever the channel was chosen from.
 		Frame.Navigate(_studio.Settings.Mode == "meltarel" ? typeof(ChannelsPage) : typeof(StreamKeyPage));
 	}

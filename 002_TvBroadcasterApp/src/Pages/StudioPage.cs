@@ -80,19 +80,27 @@ public sealed partial class StudioPage
 
     async void OnRecord(object sender, Microsoft.UI.Xaml.RoutedEventArgs e)
     {
-        // A click stops a running recording, or starts one.
-        if (_studio.IsRecording) { await _studio.StopRecordingAsync(); return; }
-        try { await _studio.StartRecordingAsync(); }
-        catch (Exception ex) { ShowToast(ex.Message); return; }
-        // ffmpeg may reject the encoder a second after it was accepted — say so,
-        // and do not bill the failure against the disk.
-        await Task.Delay(1500);
-        if (_studio.Engine?.RecordingError is { } error)
+        // A click while a start or stop is still running (it can wait seconds for the encoder) is
+        // ignored, so a second recorder never opens on the same path.
+        if (_recBusy) return;
+        _recBusy = true;
+        try
         {
-            // The failed recording is stopped again and the error is shown.
-            await _studio.StopRecordingAsync();
-            ShowToast(error);
+            // A click stops a running recording, or starts one.
+            if (_studio.IsRecording) { await _studio.StopRecordingAsync(); return; }
+            try { await _studio.StartRecordingAsync(); }
+            catch (Exception ex) { ShowToast(ex.Message); return; }
+            // ffmpeg may reject the encoder a second after it was accepted — say so,
+            // and do not bill the failure against the disk.
+            await Task.Delay(1500);
+            if (_studio.Engine?.RecordingError is { } error)
+            {
+                // The failed recording is stopped again and the error is shown.
+                await _studio.StopRecordingAsync();
+                ShowToast(error);
+            }
         }
+        finally { _recBusy = false; }
     }
 
     void UpdateRecording()

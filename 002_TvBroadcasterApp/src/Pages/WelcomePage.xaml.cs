@@ -49,6 +49,9 @@ public sealed partial class WelcomePage : Microsoft.UI.Xaml.Controls.Page
         }
         catch (PanelException ex) when (ex.TwoFactorRequired)
         {
+            // The panel's message says why the code box appeared, or that the code was wrong.
+            ErrorText.Text = ex.Message;
+            ErrorText.Visibility = Visibility.Visible;
             CodeBox.Visibility = Visibility.Visible;
             CodeBox.Focus(FocusState.Programmatic);
         }
