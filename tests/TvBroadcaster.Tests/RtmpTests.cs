@@ -78,10 +78,10 @@ public class RtmpTests(NginxRtmp nginx) : IClassFixture<NginxRtmp>
     static readonly byte[] AvcC = [1, 0x42, 0xC0, 0x1E, 0xFF, 0xE1, 0, 9, 0x67, 0x42, 0xC0, 0x1E, 0xD9, 0x00, 0xA0, 0x47, 0xF9, 1, 0, 4, 0x68, 0xCE, 0x3C, 0x80];
     static readonly byte[] Asc = [0x11, 0x90];
 
-    record Tag(int Type, uint Time, byte[] Data);
+    internal record Tag(int Type, uint Time, byte[] Data);
 
     /// <summary>The tags of an FLV file: 9-byte header, then type, size, time and body per tag.</summary>
-    static List<Tag> Tags(string path)
+    internal static List<Tag> Tags(string path)
     {
         var f = File.ReadAllBytes(path);
         Assert.Equal("FLV", Encoding.ASCII.GetString(f, 0, 3));

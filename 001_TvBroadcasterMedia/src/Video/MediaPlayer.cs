@@ -298,9 +298,10 @@ public sealed unsafe partial class MediaPlayer : IDisposable
             var v = vdec; if (v != null) avcodec_free_context(&v);
             var a = adec; if (a != null) avcodec_free_context(&a);
             if (fmt != null) avformat_close_input(&fmt);
+            // Raised here so that a picture's end after its hold counts too. Dispose clears
+            // _running first, so only an end of the file's own raises Ended.
+            if (_running) Ended?.Invoke();
         }
-        // Dispose clears _running first, so only an end of the file's own raises Ended.
-        if (_running) Ended?.Invoke();
     }
 
     /// <summary>Holds a shown picture for PictureSeconds of unpaused time, from any seek.</summary>
