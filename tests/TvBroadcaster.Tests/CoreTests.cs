@@ -101,6 +101,9 @@ public class CoreTests
             var s = new AppSettings { Language = "es", Mode = "meltarel", FixedKbps = 4000, LastChannelId = "7" };
             s.Destinations.Add(new Destination { Name = "YouTube", Url = "rtmp://a.rtmp.youtube.com/live2", Enabled = true });
             s.Save();
+            // Only the encrypted forms of the token and manual key reach the file.
+            var file = (JsonObject)JsonNode.Parse(File.ReadAllText(Path.Combine(home, "TV Broadcaster", "settings.json")))!;
+            Assert.False(file.ContainsKey("Token") || file.ContainsKey("ManualKey"));
 
             var back = AppSettings.Load();
             Assert.Equal("es", back.Language);

@@ -79,7 +79,7 @@ public static class H264
             // A zero length, or one that runs past the buffer, stops parsing and keeps the units
             // already found. Lengths of 2^31 or more turn negative through the int cast and also
             // stop it.
-            if (len <= 0 || p + len > data.Length) break;
+            if (len <= 0 || len > data.Length - p) break;
             result.Add(data.Slice(p, len));
             p += len;
         }

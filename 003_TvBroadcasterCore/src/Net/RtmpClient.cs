@@ -48,7 +48,7 @@ public sealed class RtmpClient : IAsyncDisposable
     /// Unbounded, so TryWrite from the Queue methods never blocks or fails while the writer is
     /// open; QueuedBytes is the only signal the caller has that the link is behind.
     /// </summary>
-    private readonly Channel<Outgoing> _queue = Channel.CreateUnbounded<Outgoing>(new UnboundedChannelOptions { SingleReader = true });
+    private readonly Channel<Outgoing> _queue = Channel.CreateUnbounded<Outgoing>(new UnboundedChannelOptions { SingleReader = false });
     private CancellationTokenSource? _cts;
     private Task? _reader, _writer;
     /// <summary>

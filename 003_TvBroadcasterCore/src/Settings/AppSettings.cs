@@ -8,6 +8,7 @@
 using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json;
+using System.Text.Json.Serialization;
 
 namespace TvBroadcaster.Core.Settings;
 
@@ -98,8 +99,10 @@ public sealed class AppSettings
     }
 
     /// <summary>The RensaVel personal token as plaintext (encrypted on disk).</summary>
+    [JsonIgnore]
     public string? Token { get => Unprotect(TokenProtected); set => TokenProtected = Protect(value); }
     /// <summary>Manual stream key as plaintext (encrypted on disk).</summary>
+    [JsonIgnore]
     public string? ManualKey { get => Unprotect(ManualKeyProtected); set => ManualKeyProtected = Protect(value); }
 
     private static string? Protect(string? s)
