@@ -8,5 +8,5 @@ public static class Clock
 {
     private static readonly Stopwatch Watch = Stopwatch.StartNew();
 
-    public static long NowUs => Watch.ElapsedTicks * 1_000_000L / Stopwatch.Frequency;
+    public static long NowUs => Watch.Elapsed.Ticks / TimeSpan.TicksPerMicrosecond;
 }

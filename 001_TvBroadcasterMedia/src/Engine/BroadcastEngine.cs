@@ -162,12 +162,21 @@ public sealed class BroadcastEngine : IAsyncDisposable
         var stop = Clock.NowUs + 3_000_000;
         while (_encoder?.AvcC == null && Clock.NowUs < stop) Thread.Sleep(20);
 
-        var avcC = _encoder?.AvcC ?? throw new InvalidOperationException("The video encoder didn't start.");
-        var s = _settings!;
-        // An error belongs to the recording it came from; this one starts clean.
-        _recordingError = null;
-        _recorder = new Mp4Recorder(path, s.Width, s.Height, s.Fps, avcC,
-                                    _audio.Asc, s.AudioKbps);
+        try
+        {
+            var avcC = _encoder?.AvcC ?? throw new InvalidOperationException("The video encoder didn't start.");
+            var s = _settings!;
+            // An error belongs to the recording it came from; this one starts clean.
+            _recordingError = null;
+            _recorder = new Mp4Recorder(path, s.Width, s.Height, s.Fps, avcC,
+                                        _audio.Asc, s.AudioKbps);
+        }
+        catch when (_live == false)
+        {
+            // Nothing else needs the encoder this recording started.
+            _ = StopEncodingAsync();
+            throw;
+        }
         // The recorder discards everything until a keyframe, so one is asked for rather than
         // waiting for the next regular one.
         _keyRequested = true;
@@ -416,7 +425,8 @@ public sealed class BroadcastEngine : IAsyncDisposable
     {
         var failures = 0;
         // Either stopping the broadcast or removing this target ends the loop.
-        var ct = CancellationTokenSource.CreateLinkedTokenSource(_cts!.Token, t.Cts.Token).Token;
+        using var linked = CancellationTokenSource.CreateLinkedTokenSource(_cts!.Token, t.Cts.Token);
+        var ct = linked.Token;
 
         while (ct.IsCancellationRequested == false)
         {
