@@ -131,6 +131,9 @@ public sealed class GraphicsEngine
 
     private void RenderAll(Compositor c, OnAirGraphics g)
     {
+        // A pass still running for a replaced compositor may have written keys after Attach
+        // cleared them, so the first pass for a compositor starts from no keys.
+        if (!ReferenceEquals(c, _keysFor)) { Array.Clear(_keys); _keysFor = c; }
         int cw = c.Width, ch = c.Height;
         // Scale against 720 lines: a 1080-line output gives 1.5, so the 40 px inset becomes 60.
         float s = ch / 720f;
@@ -406,6 +409,7 @@ public sealed class GraphicsEngine
     /// Caches used only inside RenderAll, which runs on one render loop at a time.
     /// </summary>
     private string? _clockShown;
+    private Compositor? _keysFor;
     private Art? _lowerThirdArt, _verseBarArt;
     private object? _lowerThirdArtKey, _verseBarArtKey;
     private LogoImage? _logoImage;

@@ -294,7 +294,7 @@ private void BuildCameraControls()
 			// changes the key as well.
 			var sw = _studio.Switcher;
 			var st = _studio.Store;
-			return $"{sw.Program.Key}|{st.PreviewFirst}|{st.Transition}|{st.TransitionMs}|{sw.Black}|" +
+			return $"{sw.Program.Key}|{st.PreviewFirst}|{sw.PreviewCamera}|{st.Transition}|{st.TransitionMs}|{sw.Black}|" +
 			       string.Join(",", sw.Cameras);
 		}
 

@@ -309,11 +309,11 @@ public sealed partial class StudioPage : Page
                     })
                 };
                 // The target comes from the button's Tag. Every item is reset to the plain
-                // surface, then this one is highlighted in gold.
+                // surface and its own text colour, then this one is highlighted in gold.
                 item.Click += (_, _) =>
                 {
                     picked = (ShareTarget)item.Tag;
-                    foreach (Button b in list.Children) b.Background = Ui.B("SurfaceBrush");
+                    foreach (Button b in list.Children) { b.Background = Ui.B("SurfaceBrush"); b.ClearValue(Control.ForegroundProperty); }
                     item.Background = Ui.B("GoldBrush");
                     item.Foreground = Ui.B("Surface2Brush");
                 };

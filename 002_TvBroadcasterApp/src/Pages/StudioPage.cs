@@ -30,10 +30,10 @@ public sealed partial class StudioPage
         // studio.
         if (_studio.Camera?.Device == name)
         {
-            // The first extra camera wins over the device list. If neither yields a name, next is
-            // null.
+            // The first extra camera wins over the device list, where the removed camera itself
+            // is passed over. If neither yields a name, next is null.
             var next = _studio.ExtraCameras.FirstOrDefault()?.Device
-                    ?? Ffmpeg.VideoDevices().FirstOrDefault();
+                    ?? Ffmpeg.VideoDevices().FirstOrDefault(d => d != name);
             // The choice is saved before switching, even when it is null, so the stored camera
             // always matches what happens next.
             _studio.Settings.CameraName = next;
@@ -61,7 +61,7 @@ public sealed partial class StudioPage
             // false. The & makes cmd run the add even when the delete fails because no rule exists
             // yet, and a rerun replaces the rule instead of stacking duplicates. The port range
             // 19350-19353 is inclusive, so four ports are opened.
-            var process = Process.Start(new ProcessStartInfo(
+            using var process = Process.Start(new ProcessStartInfo(
                 "cmd.exe",
                 $"/c netsh advfirewall firewall delete rule name=\"{FirewallRule}\" & " +
                 $"netsh advfirewall firewall add rule name=\"{FirewallRule}\" dir=in action=allow program=\"{program}\" protocol=TCP localport={first}-{last} profile=any")
@@ -190,9 +190,9 @@ public sealed partial class StudioPage
         var live = _studio.IsLive;
         var screen = _studio.Screen;
         var media = _studio.Deck;
-        // The key joins scene, live flag, shared target, current media name and picture flag, for
-        // example "Camera|True||clip.mp4|True".
-        var key = $"{_studio.Scene}|{live}|{screen?.Target.Name}|{media.Current?.Name}|{media.HasPicture}";
+        // The key joins scene, live flag, camera, shared target, current media name and picture
+        // flag, for example "Camera|True|USB Camera||clip.mp4|True".
+        var key = $"{_studio.Scene}|{live}|{_studio.Camera?.Device}|{screen?.Target.Name}|{media.Current?.Name}|{media.HasPicture}";
         if (key == _scenesKey) return; // same state, nothing to rebuild
         _scenesKey = key;
 

@@ -28,6 +28,8 @@ public sealed partial class WelcomePage : Microsoft.UI.Xaml.Controls.Page
 
     private async void OnSignIn(object sender, RoutedEventArgs e)
     {
+        // Enter in the password box while a sign-in is pending starts no second one.
+        if (!SignInButton.IsEnabled) return;
         var s = Studio.Current;
         ErrorText.Visibility = Visibility.Collapsed;
         if (string.IsNullOrWhiteSpace(LoginBox.Text) || string.IsNullOrEmpty(PasswordBox.Password)) return;

@@ -322,6 +322,7 @@ namespace TvBroadcaster.App.Panels
             if (Deck.OnAir) Deck.Hide();                 // never show a song that has been cut away
             lock (_studio.Store) _studio.Store.Songs.Remove(mine);
             _studio.Store.Save();
+            Deck.Unload();
             // Returns to the list, which is rebuilt from _studio.Songs.
             ShowList();
         }
@@ -362,12 +363,15 @@ namespace TvBroadcaster.App.Panels
             };
 
             if (await d.ShowAsync() != Microsoft.UI.Xaml.Controls.ContentDialogResult.Primary) return null;
+            // The box marks line breaks with "\r"; they are stored as "\n", which the title and
+            // the slides split on.
+            var lyrics = text.Text.Replace("\r\n", "\n").Replace('\r', '\n').Trim();
             // With a blank title, the first line of the lyrics is used: "Holy, holy\nLord God"
             // gives the title "Holy, holy".
-            song.Title = title.Text.Trim().Length > 0 ? title.Text.Trim() : text.Text.Trim().Split('\n')[0].Trim();
+            song.Title = title.Text.Trim().Length > 0 ? title.Text.Trim() : lyrics.Split('\n')[0].Trim();
             // The same object passed in is filled and returned; null means the dialog was
             // cancelled.
-            song.Text = text.Text.Trim();
+            song.Text = lyrics;
             return song;
         }
     }

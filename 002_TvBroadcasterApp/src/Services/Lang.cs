@@ -229,10 +229,6 @@ public static class Lang
                 if (ts.OffContent is string off) Fix(ts, "Off", off, v => ts.OffContent = v);
                 break;
             }
-            // Only string content is translated here; content that is another element is visited
-            // by the child walk below.
-            case ContentControl cc when cc.Content is string c:
-                Fix(cc, nameof(ContentControl.Content), c, v => cc.Content = v); break;
             case ContentDialog d:
             {
                 if (d.Title is string t) Fix(d, nameof(ContentDialog.Title), t, v => d.Title = v);
@@ -257,7 +253,16 @@ public static class Lang
                     Apply(item);
                 break;
             case TeachingTip tt:
-                Fix(tt, nameof(TeachingTip.Title), tt.Title, v => tt.Title = v); break;
+            {
+                Fix(tt, nameof(TeachingTip.Title), tt.Title, v => tt.Title = v);
+                if (tt.Content is string c) Fix(tt, nameof(ContentControl.Content), c, v => tt.Content = v);
+                break;
+            }
+            // Dialogs and teaching tips are content controls too, so this general case comes after
+            // them. Only string content is translated here; content that is another element is
+            // visited by the child walk below.
+            case ContentControl cc when cc.Content is string c:
+                Fix(cc, nameof(ContentControl.Content), c, v => cc.Content = v); break;
         }
         // Every UIElement, whichever case matched above, also gets its string tooltip and
         // automation name localized.

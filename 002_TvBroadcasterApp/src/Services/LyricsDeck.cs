@@ -81,4 +81,12 @@ public sealed class LyricsDeck
         graphics.Update(g => g with { Lyric = null });
         Changed?.Invoke();
     }
+
+    /// <summary>Empties the deck, so a deleted song is not opened again.</summary>
+    public void Unload()
+    {
+        Song = null;
+        Index = 0;
+        Changed?.Invoke();
+    }
 }

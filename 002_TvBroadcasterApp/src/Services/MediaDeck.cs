@@ -55,6 +55,7 @@ public sealed class MediaDeck(StudioStore store, AudioEngine audio)
     private readonly StudioStore store = store;
     private readonly AudioEngine audio = audio;
     private MediaPlayer? _player;
+    private readonly object _gate = new();
     /// <summary>
     /// Used only when a player is opened, so a new size applies from the next Play onwards.
     /// </summary>
@@ -170,25 +171,30 @@ public sealed class MediaDeck(StudioStore store, AudioEngine audio)
     /// <summary>Starts an item from the top, replacing what's running. Errors stay visible on the deck.</summary>
     public void Play(MediaItem item)
     {
-        // The old player is disposed before the file check, so a missing file still ends whatever
-        // was playing.
-        StopPlayer();
-        Error = null;
-        if (!File.Exists(item.Path)) { Error = Lang.F("\"{0}\" isn't there any more (moved or deleted).", item.Name); Current = null; Changed?.Invoke(); return; }
-        Current = item;
-        App.Log("Media: play " + item.Name);
-        var player = new MediaPlayer(item.Path, audio, _maxW, _maxH);
-        // The handler captures this exact instance, so OnEnded can tell its callback apart from
-        // one raised by a player that has since been replaced.
-        player.Ended += () => OnEnded(player);
-        _player = player;
-        player.Start(0);
-        Changed?.Invoke();
+        // The operator's buttons and the automatic advance come from different threads; the lock
+        // keeps them from swapping the player at the same time.
+        lock (_gate)
+        {
+            // The old player is disposed before the file check, so a missing file still ends whatever
+            // was playing.
+            StopPlayer();
+            Error = null;
+            if (!File.Exists(item.Path)) { Error = Lang.F("\"{0}\" isn't there any more (moved or deleted).", item.Name); Current = null; Changed?.Invoke(); return; }
+            Current = item;
+            App.Log("Media: play " + item.Name);
+            var player = new MediaPlayer(item.Path, audio, _maxW, _maxH);
+            // The handler captures this exact instance, so OnEnded can tell its callback apart from
+            // one raised by a player that has since been replaced.
+            player.Ended += () => OnEnded(player);
+            _player = player;
+            player.Start(0);
+            Changed?.Invoke();
+        }
     }
 
-    public void TogglePause() { if (_player is null) { if (Current is not null) Play(Current); return; } _player.Pause(!_player.Paused); Changed?.Invoke(); }
+    public void TogglePause() { lock (_gate) { if (_player is null) { if (Current is not null) Play(Current); return; } _player.Pause(!_player.Paused); Changed?.Invoke(); } }
     public void Seek(double seconds) => _player?.Seek(seconds);
-    public void Stop() { App.Log("Media: stop"); StopPlayer(); Current = null; Changed?.Invoke(); }
+    public void Stop() { lock (_gate) { App.Log("Media: stop"); StopPlayer(); Current = null; Changed?.Invoke(); } }
     public void Next() => Step(1);
     public void Previous() => Step(-1);
 
@@ -199,9 +205,12 @@ public sealed class MediaDeck(StudioStore store, AudioEngine audio)
         // With nothing current, or a current item not in the active list, the index is -1, so Next
         // starts at the first item. Running off either end stops instead of wrapping: Previous
         // from the first item gives -1 and stops.
-        var i = (Current is null ? -1 : list.FindIndex(x => x.Id == Current.Id)) + by;
-        if (i < 0 || i >= list.Count) { Stop(); return; }
-        Play(list[i]);
+        lock (_gate)
+        {
+            var i = (Current is null ? -1 : list.FindIndex(x => x.Id == Current.Id)) + by;
+            if (i < 0 || i >= list.Count) { Stop(); return; }
+            Play(list[i]);
+        }
     }
 
     private void OnEnded(MediaPlayer p)
@@ -211,7 +220,7 @@ public sealed class MediaDeck(StudioStore store, AudioEngine audio)
         // A player error stays on the deck and also blocks the automatic advance below.
         if (p.Error is not null) Error = p.Error;
         // Off the player's own callback stack before anything else happens (it's about to be disposed).
-        Task.Run(() => { if (!ReferenceEquals(p, _player)) return; if (store.AutoNext && Error is null) Next(); else Stop(); });
+        Task.Run(() => { lock (_gate) { if (!ReferenceEquals(p, _player)) return; if (store.AutoNext && Error is null) Next(); else Stop(); } });
     }
 
     /// <summary>

@@ -51,6 +51,7 @@ public sealed class Studio : IAsyncDisposable
     private string? _deckItemShown;
     private Thread? _programThread;
     private volatile bool _programRunning;
+    private int _programFps;
     private byte[]? _program;
     private bool _micStarted;
     private bool _extrasStarted;
@@ -222,8 +223,10 @@ public sealed class Studio : IAsyncDisposable
 
     /// <summary>Compose the programme picture at the output frame rate on its own thread.</summary>
     private void StartProgram(int fps) {
-        if(_programRunning) return;
-        _programRunning=true;
+        // A running thread is kept at the same rate and restarted at a new one.
+        if(_programRunning&&fps==_programFps) return;
+        StopProgram();
+        _programRunning=true; _programFps=fps;
         // At 30 fps this is 33,333 µs. An fps of 0 or less is treated as 1.
         long frameUs=1_000_000/Math.Max(1,fps);
         _programThread=new Thread(() => {
@@ -350,10 +353,12 @@ public sealed class Studio : IAsyncDisposable
         var all=new List<StreamTarget>{new("main",t.Name,t.ServerUrl,t.StreamKey)};
         all.AddRange(extras??EnabledDestinations());
         // Engine is set by Open, so GoLive depends on Open having run. A new broadcast clears
-        // LastRecording, and an automatic recording starts without being awaited.
+        // LastRecording, and an automatic recording starts without being awaited; if it fails to
+        // start, the log says why.
         Engine!.Start(CurrentEncodeSettings(), all);
         LastRecording = null;
-        if (Settings.RecordBroadcasts && !IsRecording) _=StartRecordingAsync(tiedToLive: true);
+        if (Settings.RecordBroadcasts && !IsRecording)
+            _=StartRecordingAsync(tiedToLive: true).ContinueWith(r => App.Log("Recording: " + r.Exception!.GetBaseException().Message), TaskContinuationOptions.OnlyOnFaulted);
     }
 
     public async Task EndBroadcastAsync() {

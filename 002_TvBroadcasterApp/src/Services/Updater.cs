@@ -50,8 +50,10 @@ public static class Updater
                 if (total > 0) progress?.Report((double)got / total);
             }
         }
-        await Studio.Current.DisposeAsync(); // free the network before we hand over to the installer
+        // The installer starts first, so a declined elevation prompt throws with the studio still
+        // running; once it has started, the studio is freed before the app exits.
         System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(path, "/SILENT /SUPPRESSMSGBOXES /NORESTART") { UseShellExecute = true });
+        await Studio.Current.DisposeAsync();
         Application.Current.Exit();
     }
 
