@@ -140,7 +140,7 @@ public sealed class PanelApi
         var data = await SendAsync(HttpMethod.Get, $"channels/{id}/state", null, ct).ConfigureAwait(false);
         // The count is read as a double, so both 12 and 12.0 parse, and a fraction is truncated:
         // 12.7 gives 12. A missing, null or non-numeric field gives null.
-        return data["viewers"] is System.Text.Json.Nodes.JsonValue v && v.TryGetValue<double>(out var d)
+        return data["viewers"] is JsonValue v && v.TryGetValue<double>(out var d)
             ? (int)d : null;
     }
 
@@ -184,7 +184,7 @@ public sealed class PanelApi
         // "received" is the byte count the panel already holds for this fingerprint; a missing or
         // non-integer value starts at 0. The first progress report therefore shows the amount
         // resumed.
-        long sent = init["received"] is System.Text.Json.Nodes.JsonValue v
+        long sent = init["received"] is JsonValue v
             && v.TryGetValue<long>(out var r) ? r : 0;
         progress?.Report(sent);
 
@@ -284,8 +284,8 @@ public sealed class PanelApi
         var data = await SendAsync(HttpMethod.Get, "windows-version", null, ct).ConfigureAwait(false);
         // Only an explicit available=false short-circuits; a missing flag falls through to the
         // build and url checks.
-        if (data["available"] is System.Text.Json.Nodes.JsonValue f && f.TryGetValue<bool>(out var d) && !d) return null;
-        var build = data["build"] is System.Text.Json.Nodes.JsonValue w && w.TryGetValue<int>(out var e) ? e : 0;
+        if (data["available"] is JsonValue f && f.TryGetValue<bool>(out var d) && !d) return null;
+        var build = data["build"] is JsonValue w && w.TryGetValue<int>(out var e) ? e : 0;
         var url = data["url"]?.GetValue<string>() ?? "";
         // A missing or non-positive build, or an empty url, also means there is nothing to offer.
         if (build <= 0 || url.Length == 0) return null;

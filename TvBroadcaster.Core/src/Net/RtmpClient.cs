@@ -9,7 +9,6 @@
  * waiters and cancels both loops.
  */
 using System.Buffers.Binary;
-using System.IO;
 using System.Net.Security;
 using System.Net.Sockets;
 using System.Threading.Channels;

@@ -8,7 +8,6 @@
 using System.Buffers.Binary;
 using System.Runtime.CompilerServices;
 using System.Text;
-using TvBroadcaster.Core;
 
 namespace TvBroadcaster.Core.Net;
 

@@ -12,7 +12,7 @@ using System.Buffers.Binary;
 
 /// <summary>
 /// H.264 NAL-unit helpers: detect annexB vs avcc framing, split into NAL units, and convert to
-/// avcc sample data + avcC ISO-BMFF configuration record (which is what WebCodecs likes).
+/// avcc sample data + avcC ISO-BMFF configuration record (which is what FLV and MP4 carry).
 /// </summary>
 public static class H264
 {

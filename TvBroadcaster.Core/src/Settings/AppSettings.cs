@@ -37,7 +37,7 @@ public sealed class AppSettings
 
     public string? Language { get; set; }
 
-    /// <summary>"none" | "panel" | "manual" | "multi" (panel + custom destinations).</summary>
+    /// <summary>"none" | "meltarel" (signed in to the panel) | "anonymous" (a server URL and stream key).</summary>
     public string Mode { get; set; } = "none";
 
     // ── Panel mode (RensaVel Pro personal token) ──
@@ -54,7 +54,7 @@ public sealed class AppSettings
     // ── Devices and quality (shared by both) ──
     public string? CameraName { get; set; }
     public string? MicName { get; set; }
-    /// <summary>Clave de subida para emitir desde el móvil.</summary>
+    /// <summary>The upload key a phone streams to this computer with.</summary>
     public string? PhoneKey { get; set; }
     public int FixedKbps { get; set; }
     public bool RecordBroadcasts { get; set; }             // save a copy to disk (footage)
