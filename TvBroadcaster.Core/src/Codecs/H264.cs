@@ -26,7 +26,7 @@ public static class H264
     public const int NalPps = 8;
     public const int NalAud = 9;
 
-    /// <summary>H.264 NAL type = first byte & 0x1F.</summary>
+    /// <summary>H.264 NAL type = first byte &amp; 0x1F.</summary>
     public static int NalType(ReadOnlySpan<byte> nal) => nal.Length > 0 ? nal[0] & 0x1F : -1;
 
     /// <summary>True if the data starts with an Annex-B start code (00 00 01 or 00 00 00 01).</summary>
