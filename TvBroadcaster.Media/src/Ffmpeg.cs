@@ -7,9 +7,7 @@
  * resolved before any list was requested. ErrorText and Check turn negative FFmpeg return codes
  * into messages and exceptions.
  */
-using System.IO;
 using System.Runtime.InteropServices;
-using System.Linq;
 using FFmpeg.AutoGen;
 
 namespace TvBroadcaster.Media;

@@ -7,7 +7,6 @@
  * Dispose, while the encoder is swapped in and out under a lock, so meters and buffers keep moving
  * even when nothing is encoded.
  */
-using System.Threading;
 using FFmpeg.AutoGen;
 using NAudio.CoreAudioApi;
 using NAudio.Wave;
@@ -260,7 +259,7 @@ public sealed class AudioEngine : IDisposable
             // which feeds Asc.
             ctx->flags |= ffmpeg.AV_CODEC_FLAG_GLOBAL_HEADER;
             AVChannelLayout cl;
-            ffmpeg.av_channel_layout_default(&cl, 2);
+            ffmpeg.av_channel_layout_default(&cl, Channels);
             ctx->ch_layout = cl;
             Ffmpeg.Check(ffmpeg.avcodec_open2(ctx, codec, null), "open AAC");
 

@@ -29,7 +29,7 @@ public sealed class BroadcastEngine : IAsyncDisposable
     /// </summary>
     private const int MaxAttempts = 5;
 
-    private readonly TvBroadcaster.Media.Audio.AudioEngine _audio;
+    private readonly AudioEngine _audio;
     /// <summary>
     /// Called on the video thread once per frame tick to obtain the raw picture to encode.
     /// </summary>
@@ -82,7 +82,7 @@ public sealed class BroadcastEngine : IAsyncDisposable
     private readonly List<Target> _targets = new();
     private readonly object _gate = new();
 
-    public BroadcastEngine(TvBroadcaster.Media.Audio.AudioEngine audio, Func<byte[]> programFrame)
+    public BroadcastEngine(AudioEngine audio, Func<byte[]> programFrame)
     {
         _audio = audio;
         _programFrame = programFrame;
@@ -336,8 +336,8 @@ public sealed class BroadcastEngine : IAsyncDisposable
         if (media.Count == 0) return;
         var avcc = H264.ToAvcc(media);
 
-        var pts = (uint)Ms(au.PtsUs);
-        var dts = (uint)Ms(au.DtsUs);
+        var pts = Ms(au.PtsUs);
+        var dts = Ms(au.DtsUs);
         // RTMP's own B frames are disabled, so the two only differ in a final rounding
         // to milliseconds; while they agree the offset would be written as -1.
         if (_lastVideoDts >= 0 && dts <= _lastVideoDts) dts = (uint)(_lastVideoDts + 1);
@@ -346,7 +346,7 @@ public sealed class BroadcastEngine : IAsyncDisposable
         _lastVideoDts = dts;
         // The offset is clamped at zero, so the bump above can never produce a negative
         // composition time.
-        var dtsOffset = (int)Math.Max(0, (long)pts - dts);
+        var ctsMs = (int)Math.Max(0, (long)pts - dts);
 
         var recorder = _recorder;
         if (recorder != null)
@@ -391,13 +391,13 @@ public sealed class BroadcastEngine : IAsyncDisposable
                 t.NeedKey = false;
             }
 
-            c.QueueVideo(avcc, dts, dtsOffset, au.Keyframe);
+            c.QueueVideo(avcc, dts, ctsMs, au.Keyframe);
         }
     }
 
     private void OnAudio(EncodedAudio a)
     {
-        var pts = (uint)Ms(a.PtsUs);
+        var pts = Ms(a.PtsUs);
         var recorder = _recorder;
         recorder?.WriteAudio(a.Data, a.PtsUs);
 
@@ -471,7 +471,7 @@ public sealed class BroadcastEngine : IAsyncDisposable
                 await client.ConnectAsync(ct).ConfigureAwait(false);
                 var s = _settings!;
                 await client.SendMetadataAsync(s.Width, s.Height, s.Fps, _targetKbps,
-                                               s.AudioKbps, 48000, 2, ct).ConfigureAwait(false);
+                                               s.AudioKbps, AudioEngine.SampleRate, AudioEngine.Channels, ct).ConfigureAwait(false);
 
                 if (t.EverConnected) Interlocked.Increment(ref _reconnects);
                 t.EverConnected = true;
@@ -639,7 +639,7 @@ public sealed class BroadcastEngine : IAsyncDisposable
         // While live, a failure stops the broadcast and, through StopAsync, the recording; with
         // only a recording running, just the recording stops, which also stops the encoder.
         if (_live)
-            StopAsync(failure: message);
+            _ = StopAsync(failure: message);
         else
             _ = StopRecordingAsync();
     }

@@ -1,6 +1,6 @@
 namespace TvBroadcaster.Media.Engine;
 
-/// <summary>Параметры энкода.</summary>
+/// <summary>Encoding parameters.</summary>
 public sealed record EncodeSettings(
     int Width,
     int Height,

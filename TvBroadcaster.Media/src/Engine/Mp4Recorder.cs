@@ -9,6 +9,7 @@
  */
 using FFmpeg.AutoGen;
 using TvBroadcaster.Core.Codecs;
+using TvBroadcaster.Media.Audio;
 using static FFmpeg.AutoGen.ffmpeg;
 
 namespace TvBroadcaster.Media.Engine;
@@ -88,12 +89,12 @@ public sealed partial class Mp4Recorder : IDisposable
             var a = _audio->codecpar;
             a->codec_type = AVMediaType.AVMEDIA_TYPE_AUDIO;
             a->codec_id = AVCodecID.AV_CODEC_ID_AAC;
-            a->sample_rate = 48_000;
-            av_channel_layout_default(&a->ch_layout, 2);
-            a->frame_size = 1024;
+            a->sample_rate = AudioEngine.SampleRate;
+            av_channel_layout_default(&a->ch_layout, AudioEngine.Channels);
+            a->frame_size = AudioEngine.FrameSamples;
             a->bit_rate = audioKbps * 1000L;
             SetExtradata(a, asc);
-            _audio->time_base = new AVRational { num = 1, den = 48_000 };
+            _audio->time_base = new AVRational { num = 1, den = AudioEngine.SampleRate };
 
             Ffmpeg.Check(avio_open(&_fmt->pb, path, AVIO_FLAG_WRITE), "recording file");
             AVDictionary* options = null;
@@ -251,7 +252,7 @@ public sealed partial class Mp4Recorder : IDisposable
             // the file starts on a picture.
             if (!_open || _startUs == long.MinValue || ptsUs < _startUs) return;
             // At 48 kHz, 21_333 µs becomes 1023 ticks.
-            var pts = Rescale(ptsUs - _startUs, 48_000);
+            var pts = Rescale(ptsUs - _startUs, AudioEngine.SampleRate);
             if (_lastAudioPts is not long.MinValue && pts <= _lastAudioPts) pts = _lastAudioPts + 1;
             _lastAudioPts = pts;
             // Each AAC frame is written as a keyframe, with equal presentation and decode times.
@@ -273,7 +274,7 @@ public sealed partial class Mp4Recorder : IDisposable
         _pkt->stream_index = st->index;
         _pkt->pts = pts;
         _pkt->dts = dts;
-        _pkt->flags = key ? ffmpeg.AV_PKT_FLAG_KEY : 0;
+        _pkt->flags = key ? AV_PKT_FLAG_KEY : 0;
         var r = av_interleaved_write_frame(_fmt, _pkt);
         av_packet_unref(_pkt);
 

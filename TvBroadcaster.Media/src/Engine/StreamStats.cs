@@ -1,9 +1,9 @@
 namespace TvBroadcaster.Media.Engine;
 
-/// <summary>Состояние одного выхода во время многовыходной трансляции.</summary>
+/// <summary>The state of one destination during a multistream broadcast.</summary>
 public sealed record TargetStatus(string Id, string Name, TargetState State, string? Error);
 
-/// <summary>Снимок статистики эфира.</summary>
+/// <summary>A snapshot of the broadcast statistics.</summary>
 public sealed record StreamStats(
     StreamState State,
     int VideoKbps,

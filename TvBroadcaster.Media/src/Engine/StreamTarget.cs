@@ -1,6 +1,6 @@
 namespace TvBroadcaster.Media.Engine;
 
 /// <summary>
-/// Точка вещания (выходной RTMP-поток).
+/// A broadcast destination (an outgoing RTMP stream).
 /// </summary>
 public sealed record StreamTarget(string Id, string Name, string Url, string Key);

@@ -7,9 +7,7 @@
  * connected, or on a phone connection that never becomes a stream, and it drops a phone's stale
  * frame.
  */
-using System.Runtime.InteropServices;
 using System.Net.NetworkInformation;
-using System.Linq;
 using FFmpeg.AutoGen;
 
 namespace TvBroadcaster.Media.Video;

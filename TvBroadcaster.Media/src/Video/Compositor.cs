@@ -7,10 +7,8 @@
  * path keeps the alpha byte at 255, which lets the blends treat the program as opaque.
  */
 using System.Numerics;
-using System.Runtime.CompilerServices;
 using System.Runtime.InteropServices;
 using FFmpeg.AutoGen;
-using TvBroadcaster.Core;
 
 namespace TvBroadcaster.Media.Video;
 

@@ -1,6 +1,3 @@
-using FFmpeg.AutoGen;
-using TvBroadcaster.Core;
-
 namespace TvBroadcaster.Media.Video;
 
 /// <summary>One encoded video unit in decode/transmission terms.</summary>

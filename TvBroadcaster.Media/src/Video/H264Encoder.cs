@@ -9,7 +9,6 @@
 using FFmpeg.AutoGen;
 using TvBroadcaster.Core.Codecs;
 using static FFmpeg.AutoGen.ffmpeg;
-using static FFmpeg.AutoGen.AVCodecID;
 using static FFmpeg.AutoGen.AVPixelFormat;
 
 namespace TvBroadcaster.Media.Video;
@@ -69,11 +68,11 @@ public sealed unsafe class H264Encoder : IDisposable
         // With preferred "h264_mf" the order becomes h264_mf, h264_nvenc, h264_qsv, h264_amf,
         // libopenh264. A preferred name that isn't in this build simply fails first and is
         // recorded.
-        var try_list = preferred != null
+        var order = preferred != null
             ? new[] { preferred }.Concat(Candidates.Where(c => c != preferred)).ToArray()
             : Candidates;
         var tried = new List<string>();
-        foreach (var name in try_list)
+        foreach (var name in order)
         {
             // Close after a failure frees whatever Open had already allocated, so the next
             // candidate starts from null pointers. Every failure message is kept for the final
@@ -211,8 +210,8 @@ public sealed unsafe class H264Encoder : IDisposable
             if (AvcC == null && key) AvcC = H264.AvcCFromNals(H264.SplitAny(data));
             // A missing PTS falls back to the input time, and a missing DTS to the PTS. With no
             // B-frames the two match anyway.
-            long pts = _pkt->pts == ffmpeg.AV_NOPTS_VALUE ? ptsUs : _pkt->pts;
-            long dts = _pkt->dts == ffmpeg.AV_NOPTS_VALUE ? pts : _pkt->dts;
+            long pts = _pkt->pts == AV_NOPTS_VALUE ? ptsUs : _pkt->pts;
+            long dts = _pkt->dts == AV_NOPTS_VALUE ? pts : _pkt->dts;
             outList.Add(new EncodedVideo(data, pts, dts, key));
             av_packet_unref(_pkt);
         }

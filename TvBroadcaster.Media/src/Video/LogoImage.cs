@@ -5,9 +5,7 @@
  * time. FrameAt binary-searches those end times to pick the frame for an elapsed time, looping the
  * animation. Decoding stops early at a frame-count or byte cap.
  */
-using CoreCodecs = TvBroadcaster.Core.Codecs;
 using FFmpeg.AutoGen;
-using SysPath = System.IO.Path;
 using static FFmpeg.AutoGen.ffmpeg;
 using static FFmpeg.AutoGen.AVMediaType;
 using static FFmpeg.AutoGen.AVPixelFormat;
@@ -126,7 +124,7 @@ public sealed unsafe class LogoImage
 
             while (!Full() && av_read_frame(fmt, pkt) >= 0)
             {
-                if ((*pkt).stream_index == si && avcodec_send_packet(dec, pkt) >= 0)
+                if (pkt->stream_index == si && avcodec_send_packet(dec, pkt) >= 0)
                     while (!Full() && avcodec_receive_frame(dec, frame) >= 0) { Emit(frame); av_frame_unref(frame); }
                 av_packet_unref(pkt);
             }

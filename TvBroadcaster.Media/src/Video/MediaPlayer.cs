@@ -6,13 +6,12 @@
  * picture within the max size and swaps _latest with a volatile write, so a reader always gets a
  * whole frame.
  */
-using NAudio.Wave;
 using FFmpeg.AutoGen;
+using TvBroadcaster.Media.Audio;
 using static FFmpeg.AutoGen.ffmpeg;
 using static FFmpeg.AutoGen.AVMediaType;
 using static FFmpeg.AutoGen.AVPixelFormat;
 using static FFmpeg.AutoGen.AVSampleFormat;
-using static FFmpeg.AutoGen.AVChannel;
 
 namespace TvBroadcaster.Media.Video;
 
@@ -22,7 +21,7 @@ public sealed unsafe partial class MediaPlayer : IDisposable
     public const double PictureSeconds = 10;
 
     readonly string _path;
-    readonly TvBroadcaster.Media.Audio.AudioEngine _audio;
+    readonly AudioEngine _audio;
     readonly int _maxW, _maxH;
     Thread? _thread;
     /// <summary>
@@ -43,9 +42,9 @@ public sealed unsafe partial class MediaPlayer : IDisposable
     public double PositionSeconds { get; private set; }
     public bool Paused => _paused;
     public string? Error { get; private set; }
-    public VideoFrame Latest => System.Threading.Volatile.Read(ref _latest);
+    public VideoFrame Latest => Volatile.Read(ref _latest);
 
-    public MediaPlayer(string path, TvBroadcaster.Media.Audio.AudioEngine audio, int maxWidth, int maxHeight)
+    public MediaPlayer(string path, AudioEngine audio, int maxWidth, int maxHeight)
     {
         _path = path; _audio = audio; _maxW = maxWidth; _maxH = maxHeight;
     }
@@ -86,7 +85,7 @@ public sealed unsafe partial class MediaPlayer : IDisposable
             var st = fmt->streams[i];
             // Cover art is a video stream flagged as an attached picture. Skipping it keeps an MP3
             // with artwork classed as Audio.
-            if ((*st->codecpar).codec_type == AVMEDIA_TYPE_VIDEO && ((*st).disposition & AV_DISPOSITION_ATTACHED_PIC) == 0)
+            if (st->codecpar->codec_type == AVMEDIA_TYPE_VIDEO && (st->disposition & AV_DISPOSITION_ATTACHED_PIC) == 0)
                 return MediaKind.Video;
         }
         return MediaKind.Audio;
@@ -184,9 +183,9 @@ public sealed unsafe partial class MediaPlayer : IDisposable
             if (adec != null)
             {
                 AVChannelLayout stereo;
-                av_channel_layout_default(&stereo, 2);
+                av_channel_layout_default(&stereo, AudioEngine.Channels);
                 SwrContext* r = null;
-                Ffmpeg.Check(swr_alloc_set_opts2(&r, &stereo, AV_SAMPLE_FMT_FLT, 48_000,
+                Ffmpeg.Check(swr_alloc_set_opts2(&r, &stereo, AV_SAMPLE_FMT_FLT, AudioEngine.SampleRate,
                     &adec->ch_layout, adec->sample_fmt, adec->sample_rate, 0, null), "audio resampler");
                 swr = r;
                 Ffmpeg.Check(swr_init(swr), "audio resampler");
@@ -359,7 +358,7 @@ public sealed unsafe partial class MediaPlayer : IDisposable
             sws_scale(sws, f->data, f->linesize, 0, sh, dst, stride);
         }
         // Each frame is stamped with the clock time it was published.
-        System.Threading.Volatile.Write(ref _latest, new VideoFrame(pic, dw, dh, Clock.NowUs));
+        Volatile.Write(ref _latest, new VideoFrame(pic, dw, dh, Clock.NowUs));
     }
 
     public void Dispose()

@@ -2,7 +2,6 @@
  * Two plain enumerations: the effect used when switching scenes, and whether loaded local media is
  * video, audio or a still picture.
  */
-using FFmpeg.AutoGen;
 
 namespace TvBroadcaster.Media.Video;
 
