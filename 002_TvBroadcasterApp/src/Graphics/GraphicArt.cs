@@ -7,7 +7,6 @@
  * TickerHeight and TickerLabelBodyWidth, so the chip and the band come out the same height and the
  * chip's fitting matches its size.
  */
-using System;
 using Microsoft.Graphics.Canvas;
 using Microsoft.Graphics.Canvas.Brushes;
 using Microsoft.Graphics.Canvas.Effects;

@@ -7,13 +7,7 @@
  * and OnCancelUpload either cancels the send or clears the finished state. Sharing registers one
  * DataRequested handler, which reads whichever file Share stored last.
  */
-using System;
-using System.Collections.Generic;
 using System.Diagnostics;
-using System.IO;
-using System.Linq;
-using System.Threading;
-using System.Threading.Tasks;
 using Microsoft.UI.Text;
 using Microsoft.UI.Xaml;
 using Microsoft.UI.Xaml.Controls;

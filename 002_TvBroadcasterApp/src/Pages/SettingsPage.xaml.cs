@@ -7,7 +7,6 @@
  * cannot apply mid-session. The static section name outlives page instances, so OpenAt can choose
  * the section before the next navigation and OnNavigatedTo shows it.
  */
-using System.Linq;
 using Microsoft.UI;
 using Microsoft.UI.Text;
 using Microsoft.UI.Xaml;
@@ -16,10 +15,8 @@ using Microsoft.UI.Xaml.Media;
 using Microsoft.UI.Xaml.Navigation;
 using TvBroadcaster.App.Panels;
 using TvBroadcaster.App.Services;
-using TvBroadcaster.Core.Panel;
 using TvBroadcaster.Core.Settings;
 using TvBroadcaster.Media.Audio;
-using TvBroadcaster.Media.Engine;
 
 namespace TvBroadcaster.App.Pages;
 

@@ -4,7 +4,6 @@
  * trimmed values. The broadcast target is built from the settings only after they are saved, so it
  * matches what was stored.
  */
-using System;
 using Microsoft.UI.Xaml;
 using Microsoft.UI.Xaml.Controls;
 using Microsoft.UI.Xaml.Controls.Primitives;

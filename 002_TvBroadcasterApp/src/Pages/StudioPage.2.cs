@@ -7,54 +7,24 @@
  * thread. SwitcherKey puts every input of the switcher box into one string, so the string changes
  * whenever any of them change.
  */
-using System;
-using System.Collections.Generic;
-using System.Runtime.CompilerServices;
-using Microsoft.UI;
-using Microsoft.UI.Composition;
-using Microsoft.UI.Composition.SystemBackdrops;
 using Microsoft.UI.Dispatching;
 using Microsoft.UI.Xaml;
 using Microsoft.UI.Xaml.Controls;
-using Microsoft.UI.Xaml.Controls.Primitives;
-using Microsoft.UI.Xaml.Documents;
 using Microsoft.UI.Xaml.Input;
-using Microsoft.UI.Xaml.Media;
-using Microsoft.UI.Xaml.Media.Imaging;
-using Microsoft.UI.Xaml.Navigation;
-using Microsoft.UI.Xaml.Shapes;
-using Microsoft.UI.Windowing;
-using Microsoft.UI.Input;
-using Windows.Graphics;
-using TvBroadcaster.Media;
 using TvBroadcaster.Media.Video;
 
-using TvBroadcaster.App.Services;
-using TvBroadcaster.Core;
-using Windows.Devices.Pwm;
-using Windows.UI.Text;
 using static TvBroadcaster.App.Services.Lang;
 using static TvBroadcaster.App.Panels.Ui;
-using AutomationProperties = Microsoft.UI.Xaml.Automation.AutomationProperties;
-using Button = Microsoft.UI.Xaml.Controls.Button;
-using CheckBox = Microsoft.UI.Xaml.Controls.CheckBox;
 using ColumnDefinition = Microsoft.UI.Xaml.Controls.ColumnDefinition;
-using Control = Microsoft.UI.Xaml.Controls.Control;
-using ComboBox = Microsoft.UI.Xaml.Controls.ComboBox;
 using Grid = Microsoft.UI.Xaml.Controls.Grid;
-using HorizontalAlignment = Microsoft.UI.Xaml.HorizontalAlignment;
-using ListBox = Microsoft.UI.Xaml.Controls.ListBox;
 using Orientation = Microsoft.UI.Xaml.Controls.Orientation;
 using Panel = Microsoft.UI.Xaml.Controls.Panel;
-using ProgressBar = Microsoft.UI.Xaml.Controls.ProgressBar;
 using RowDefinition = Microsoft.UI.Xaml.Controls.RowDefinition;
 using ScrollBarVisibility = Microsoft.UI.Xaml.Controls.ScrollBarVisibility;
 using ScrollMode = Microsoft.UI.Xaml.Controls.ScrollMode;
 using ScrollViewer = Microsoft.UI.Xaml.Controls.ScrollViewer;
 using Slider = Microsoft.UI.Xaml.Controls.Slider;
 using StackPanel = Microsoft.UI.Xaml.Controls.StackPanel;
-using TextAlignment = Microsoft.UI.Xaml.TextAlignment;
-using TextBox = Microsoft.UI.Xaml.Controls.TextBox;
 using ToolTipService = Microsoft.UI.Xaml.Controls.ToolTipService;
 using Thickness = Microsoft.UI.Xaml.Thickness;
 using VerticalAlignment = Microsoft.UI.Xaml.VerticalAlignment;
@@ -97,14 +67,14 @@ private void BuildCameraControls()
 			if (current is { Kind: MediaKind.Video })
 			{
 				clipBar = Row();
-				((Panel)clipBar).Children.Add(new FontIcon
+				clipBar.Children.Add(new FontIcon
 				{
 					Glyph = "\uE8D6",
 					FontSize = 14,
 					Foreground = B("SkyBrush"),
 					VerticalAlignment = VerticalAlignment.Center
 				});
-				((Panel)clipBar).Children.Add(new TextBlock
+				clipBar.Children.Add(new TextBlock
 				{
 					Text = current.Name,
 					VerticalAlignment = VerticalAlignment.Center,
@@ -115,15 +85,15 @@ private void BuildCameraControls()
 				// from deck.Playing when it finds the two-child panel it expects.
 				_boxPlay = IconText("\uE769", "Pause",
 					delegate { _studio.Deck.TogglePause(); }, "QuietButton");
-				((Panel)clipBar).Children.Add(_boxPlay);
-				((Panel)clipBar).Children.Add(IconText("\uE71A", "Stop",
+				clipBar.Children.Add(_boxPlay);
+				clipBar.Children.Add(IconText("\uE71A", "Stop",
 					delegate { _studio.Deck.Stop(); }, "QuietButton"));
 			}
 
 			// The clip bar is passed in as the switcher's extra row, and BoxHost decides whether
 			// it lands in the deck or in the source box.
 			var switcher = BuildSwitcher(cams, clipBar);
-			BoxHost.Content = (object)switcher;
+			BoxHost.Content = switcher;
 		}
 		/// <summary>
 		/// The screen share's controls in the source box: how it is laid out with the camera,
@@ -235,8 +205,8 @@ private void BuildCameraControls()
 			{
 				Spacing = 10
 			};
-			((Panel)clip).Children.Add(clipRow);
-			((Panel)clip).Children.Add(Row(Labeled("SHOW THE VIDEO", layout)));
+			clip.Children.Add(clipRow);
+			clip.Children.Add(Row(Labeled("SHOW THE VIDEO", layout)));
 			SourceBoxHost.Content = clip;
 		}
 		/// <summary>
@@ -505,13 +475,13 @@ private void BuildCameraControls()
 				Spacing = 8,
 				VerticalAlignment = VerticalAlignment.Center
 			};
-			((Panel)cell).Children.Add(new TextBlock
+			cell.Children.Add(new TextBlock
 			{
 				Text = T(label),
 				Style = (Style)Application.Current.Resources["SectionLabel"],
 				VerticalAlignment = VerticalAlignment.Center
 			});
-			((Panel)cell).Children.Add(content);
+			cell.Children.Add(content);
 			return cell;
 		}
 

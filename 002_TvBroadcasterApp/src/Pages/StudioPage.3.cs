@@ -5,39 +5,10 @@
  * recording file if there is one. ShowBroadcastSummary reads and clears _liveSince, polls the
  * recording state, lays out three stat cells through StatsValue, and can navigate to ClipsPage.
  */
-using System;
-using System.Net.Http;
-using System.Threading.Tasks;
-using Microsoft.UI;
-using Microsoft.UI.Composition.SystemBackdrops;
-using Microsoft.UI.Input;
 using Microsoft.UI.Text;
-using Microsoft.UI.Windowing;
 using Microsoft.UI.Xaml;
 using Microsoft.UI.Xaml.Controls;
-using Microsoft.UI.Xaml.Input;
-using Microsoft.UI.Xaml.Media;
-using Microsoft.UI.Xaml.Media.Animation;
-using Microsoft.UI.Xaml.Shapes;
-using Microsoft.Graphics.Canvas;
-using TvBroadcaster.App.Capture;
-using TvBroadcaster.App.Panels;
-using TvBroadcaster.App.Services;
-using TvBroadcaster.Core.Settings;
 using TvBroadcaster.Media.Engine;
-using TvBroadcaster.Media.Video;
-using Windows.ApplicationModel.DataTransfer;
-using Windows.Foundation;
-using Windows.Graphics;
-using Windows.Graphics.DirectX;
-using Microsoft.UI.Xaml.Hosting;
-using Windows.Graphics.Imaging;
-using Windows.Storage;
-using Windows.Storage.Pickers;
-using Windows.Storage.Streams;
-using Windows.System;
-using WinRT.Interop;
-using System.IO;
 
 namespace TvBroadcaster.App.Pages;
 

@@ -8,15 +8,11 @@
  * sees the stream off air and shows the summary. The audio, quality, camera and microphone
  * handlers write straight into the studio's buses and settings, saving settings on each change.
  */
-using System;
-using System.Linq;
 using Microsoft.UI;
 using Microsoft.UI.Xaml;
 using Microsoft.UI.Xaml.Controls;
 using Microsoft.UI.Xaml.Controls.Primitives;
 using Microsoft.UI.Xaml.Media;
-using Microsoft.UI.Xaml.Media.Imaging;
-using Windows.Storage.Streams;
 using TvBroadcaster.App.Services;
 using TvBroadcaster.Media.Audio;
 using TvBroadcaster.Media.Network;

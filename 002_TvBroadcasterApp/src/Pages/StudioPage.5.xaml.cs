@@ -10,15 +10,10 @@
 using Microsoft.UI.Xaml;
 using Microsoft.UI.Xaml.Controls;
 using Microsoft.UI.Xaml.Media;
-using System;
-using System.Collections.Generic;
-using System.Linq;
 using TvBroadcaster.App.Capture;
 using TvBroadcaster.App.Panels;
 using TvBroadcaster.App.Services;
 using TvBroadcaster.Media.Video;
-using Windows.Storage.Pickers;
-using WinRT.Interop;
 
 namespace TvBroadcaster.App.Pages;
 
@@ -341,7 +336,7 @@ public sealed partial class StudioPage : Page
         // brought in line with the new value.
         _studio!.Audio.PcAudio.Muted = !audio.IsOn;
         PcMute.IsChecked = _studio.Audio.PcAudio.Muted;
-        ((ContentControl)PcMute).Content =
+        PcMute.Content =
             Lang.T(_studio.Audio.PcAudio.Muted ? "Muted" : "Mute");
         // If StartShare throws, the full exception is logged and only its message is shown; the
         // audio change made above stays.

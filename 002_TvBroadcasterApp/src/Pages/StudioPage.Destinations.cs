@@ -12,12 +12,9 @@ using Microsoft.UI.Text;
 using Microsoft.UI.Xaml;
 using Microsoft.UI.Xaml.Controls;
 using Microsoft.UI.Xaml.Media;
-using Microsoft.UI.Xaml.Shapes;
 using TvBroadcaster.App.Panels;
-using TvBroadcaster.App.Services;
 using TvBroadcaster.Core.Settings;
 using TvBroadcaster.Media.Engine;
-using TvBroadcaster.Media.Video;
 
 namespace TvBroadcaster.App.Pages;
 

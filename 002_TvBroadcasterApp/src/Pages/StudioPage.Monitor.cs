@@ -7,16 +7,13 @@
  * sees a text-entry control in focus. AttachSources subscribes to camera and switcher changes and
  * then builds the camera list and the source box fresh.
  */
-using Windows.Storage.Streams;
 
 using Microsoft.UI;
 using Microsoft.UI.Text;
 using Microsoft.UI.Xaml;
 using Microsoft.UI.Xaml.Controls;
-using Microsoft.UI.Xaml.Controls.Primitives;
 using Microsoft.UI.Xaml.Input;
 using Microsoft.UI.Xaml.Media;
-using Microsoft.UI.Xaml.Media.Imaging;
 using TvBroadcaster.App.Services;
 
 namespace TvBroadcaster.App.Pages;

@@ -4,17 +4,6 @@
  * given action and marking the key handled. While BusyWithKeys reports true, the key passes
  * through untouched.
  */
-using Windows.Storage;
-using Microsoft.UI;
-using Microsoft.UI.Text;
-using Microsoft.UI.Xaml;
-using Microsoft.UI.Xaml.Controls;
-using Microsoft.UI.Xaml.Media;
-using Microsoft.UI.Xaml.Shapes;
-using Microsoft.UI.Xaml.Input;
-using TvBroadcaster.App.Panels;
-using TvBroadcaster.Core;
-using TvBroadcaster.Media.Network;
 using TvBroadcaster.Media.Video;
 
 namespace TvBroadcaster.App.Pages;

@@ -6,16 +6,10 @@
  * clicked item's Tag, and support links all go through Support.Open. Phone pairing adds a camera
  * to the studio first, then shows a pairing dialog, and QrImage renders a payload as a QR bitmap.
  */
-using Microsoft.UI.Dispatching;
-using Microsoft.UI.Input;
 using Microsoft.UI.Xaml;
 using Microsoft.UI.Xaml.Controls;
-using Microsoft.UI.Xaml.Controls.Primitives;
-using Microsoft.UI.Xaml.Input;
 using Microsoft.UI.Xaml.Media.Imaging;
 using TvBroadcaster.App.Services;
-using TvBroadcaster.Core;
-using VirtualKey = global::Windows.System.VirtualKey;
 
 namespace TvBroadcaster.App.Pages;
 

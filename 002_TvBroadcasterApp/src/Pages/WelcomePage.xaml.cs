@@ -4,7 +4,6 @@
  * studio and opens the channel page. A two-factor demand reveals the code box for the next
  * attempt.
  */
-using System.Runtime.CompilerServices;
 using Microsoft.UI.Xaml;
 using TvBroadcaster.App.Services;
 using TvBroadcaster.Core.Panel;

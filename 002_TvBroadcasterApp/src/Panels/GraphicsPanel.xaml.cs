@@ -8,9 +8,6 @@
  * and while Refresh resyncs the clock switch. Engine events are only subscribed while the panel is
  * loaded.
  */
-using System;
-using System.IO;
-using System.Threading.Tasks;
 using Microsoft.UI.Xaml;
 using Microsoft.UI.Xaml.Controls;
 using Windows.Storage.Pickers;

@@ -7,7 +7,6 @@
  * slides. Custom songs go through EditAsync, are written into _studio.Store.Songs under a lock on
  * the store, saved, converted with SongBook.FromCustom and loaded into the deck.
  */
-using System.Linq;
 using TvBroadcaster.App.Services;
 
 namespace TvBroadcaster.App.Panels

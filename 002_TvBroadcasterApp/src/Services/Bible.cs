@@ -7,8 +7,6 @@
  * translation. Chapter and verse numbers handed out are 1-based, while the lists underneath are
  * 0-based.
  */
-using System.Reflection;
-using System.Text;
 using System.Text.Json;
 using System.Text.RegularExpressions;
 using TvBroadcaster.Core.Models;

@@ -5,7 +5,6 @@
  */
 #nullable enable
 
-using System.Linq;
 using TvBroadcaster.App.Graphics;
 
 namespace TvBroadcaster.App.Services;

@@ -9,7 +9,6 @@
 namespace TvBroadcaster.App.Services;
 
 using System.IO;
-using TvBroadcaster.App.Graphics;
 using TvBroadcaster.Media.Audio;
 using TvBroadcaster.Media.Video;
 

@@ -6,7 +6,6 @@
  * _move, so every frame sees one complete shot. Fade to black runs on its own as a timestamped
  * level that BlackLevel reads.
  */
-using TvBroadcaster.App.Graphics;
 using TvBroadcaster.Media;
 using TvBroadcaster.Media.Video;
 

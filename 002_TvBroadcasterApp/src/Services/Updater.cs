@@ -1,5 +1,3 @@
-using System.Net.Http;
-using System.Text.Json;
 using Microsoft.UI.Xaml;
 using Microsoft.UI.Xaml.Controls;
 
