@@ -14,8 +14,8 @@ public class BibleTests
     static List<BibleBook> Books(string id)
     {
         var dir = new DirectoryInfo(AppContext.BaseDirectory);
-        while (!Directory.Exists(Path.Combine(dir.FullName, "002_TvBroadcasterApp"))) dir = dir.Parent!;
-        using var doc = JsonDocument.Parse(File.ReadAllBytes(Path.Combine(dir.FullName, "002_TvBroadcasterApp", "Assets", "bible", id + ".json")));
+        while (!Directory.Exists(Path.Combine(dir.FullName, "TvBroadcaster.App"))) dir = dir.Parent!;
+        using var doc = JsonDocument.Parse(File.ReadAllBytes(Path.Combine(dir.FullName, "TvBroadcaster.App", "Assets", "bible", id + ".json")));
         return doc.RootElement.GetProperty("books").EnumerateArray().Select((b, i) => new BibleBook(i, b.GetProperty("n").GetString()!, b.GetProperty("a").GetString()!,
             b.GetProperty("c").EnumerateArray().Select(c => c.EnumerateArray().Select(v => v.GetString() ?? "").ToList()).ToList())).ToList();
     }

@@ -1,9 +1,9 @@
 /*
  * Runs the studio's control room on the shared Studio object. Event handlers switch scenes, share
  * the screen, toggle recording and remove cameras. Other methods rebuild the visible tiles, record
- * indicator and destination chips from that object's state. AttachStage3 subscribes to scene and
- * media-deck changes and DetachStage3 removes those subscriptions, so the two calls must stay
- * paired. The scene and destination refreshes each compare a text key built from the current
+ * indicator and destination chips from that object's state. AttachProducerDeck subscribes to
+ * scene and media-deck changes and DetachProducerDeck removes those subscriptions, so the two calls
+ * must stay paired. The scene and destination refreshes each compare a text key built from the current
  * state, and they rebuild their panels only when that key has changed.
  */
 using System.Diagnostics;
@@ -154,9 +154,9 @@ public sealed partial class StudioPage
         close.Start();
     }
 
-    // ── Stage 3: the producer's deck ─────────────────────────────────────
+    // ── The producer's deck ──────────────────────────────────────────────
 
-    void AttachStage3()
+    void AttachProducerDeck()
     {
         DuckSwitch.IsOn = _studio.Store.DuckUnderVoice;
         MediaVolume.Value = _studio.Audio.Media.Volume * 100;
@@ -172,10 +172,10 @@ public sealed partial class StudioPage
         AttachSources();
     }
 
-    void DetachStage3()
+    void DetachProducerDeck()
     {
-        // These are the same handlers AttachStage3 added. Without removing them, studio events
-        // would keep reaching a page that has been navigated away from.
+        // These are the same handlers AttachProducerDeck added. Without removing them, studio
+        // events would keep reaching a page that has been navigated away from.
         _studio.SceneChanged -= OnSceneChanged;
         _studio.Deck.Changed -= OnSceneChanged;
         DetachSources();

@@ -225,12 +225,12 @@ public sealed partial class StudioPage
 		_studio.Show.Changed += OnShowChanged;
 		BuildCueStrip();
 		UpdateSignalPath();
-		AttachStage3();
+		AttachProducerDeck();
 	}
 
 	void DetachShowTools()
 	{
-		DetachStage3();
+		DetachProducerDeck();
 		_studio.Graphics.Changed -= OnShowChanged;
 		_studio.Lyrics.Changed -= OnShowChanged;
 		_studio.Show.Changed -= OnShowChanged;
