@@ -291,11 +291,11 @@ public sealed class GraphicsEngine
         // wide image at height 200 reloads at 200*768/1000 = 153, made even to 152.
         if (img.Width > cw * 2 / 5)
         {
-            int newh = Math.Max(16, height * (cw * 2 / 5) / img.Width) & ~1;
-            key = (logo.Path, stamp, newh);
+            int newHeight = Math.Max(16, height * (cw * 2 / 5) / img.Width) & ~1;
+            key = (logo.Path, stamp, newHeight);
             if (!key.Equals(_logoImageKey))
             {
-                _logoImage = LogoImage.Load(logo.Path, newh);
+                _logoImage = LogoImage.Load(logo.Path, newHeight);
                 _logoImageKey = key;
             }
             img = _logoImage!;
@@ -356,7 +356,7 @@ public sealed class GraphicsEngine
     /// no further than its alpha; 27 frames cover the 0.9 s sweep.</summary>
     private static byte[][] ShineFrames(LogoImage img)
     {
-        var basebuf = img.Frames[0];
+        var baseFrame = img.Frames[0];
         int w = img.Width, h = img.Height;
         // Band half-width: at least 12 px, else 12 percent of width plus height.
         double band = Math.Max(12, (w + h) * 0.12);
@@ -364,7 +364,7 @@ public sealed class GraphicsEngine
         for (int f = 0; f < frames.Length; f++)
         {
             // Each frame starts from a copy, so the base frame stays unchanged.
-            var px = (byte[])basebuf.Clone();
+            var px = (byte[])baseFrame.Clone();
             // Centre runs from -band to w+h+band, so the first and last frames have the band fully
             // off the image.
             double centre = -band + (w + h + 2 * band) * f / (frames.Length - 1.0);

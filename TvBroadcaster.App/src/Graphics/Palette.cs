@@ -51,7 +51,7 @@ public static class Palette
     };
 
     public static Color OnAccent(Accent a) =>
-        a == Accent.Gold ? C(0xFF141414) : C(0xFFFFFFFF);   // DarkText on gold, White elsewhere
+        a == Accent.Gold ? DarkText : C(0xFFFFFFFF);   // DarkText on gold, White elsewhere
 
     /// <summary>Banner colours per bar colour.</summary>
     public static (Color Panel, Color Border, Color Text) Bar(TickerBar b) => b switch
@@ -77,6 +77,6 @@ public static class Palette
     {
         TickerSpeed.Slow  => 70,
         TickerSpeed.Fast  => 220,
-        _                 => 130,   // Medium
+        _                 => 130,   // Normal
     };
 }

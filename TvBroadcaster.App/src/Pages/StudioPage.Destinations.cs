@@ -129,11 +129,11 @@ public sealed partial class StudioPage
                 var stats = _studio.Engine?.Stats;
                 UpdateDestinations(stats is { State: not StreamState.Off } ? stats : null);
             };
-			var key_btn = new Button { Content = on ? "Edit" : "Add key", Padding = new Thickness(10, 4, 10, 4),
+			var keyButton = new Button { Content = on ? "Edit" : "Add key", Padding = new Thickness(10, 4, 10, 4),
 				Style = (Style)Application.Current.Resources["QuietButton"] };
-			Ui.AutomationName(key_btn, (on ? "Edit " : "Add key for ") + d.Name);
-			key_btn.Click += async (_, _) => await EditDestinationAsync(dest);
-			controls.Children.Add(key_btn);
+			Ui.AutomationName(keyButton, (on ? "Edit " : "Add key for ") + d.Name);
+			keyButton.Click += async (_, _) => await EditDestinationAsync(dest);
+			controls.Children.Add(keyButton);
 			controls.Children.Add(toggle);
 		}
 		Grid.SetColumn(controls, 2);

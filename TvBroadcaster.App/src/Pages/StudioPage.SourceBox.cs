@@ -334,7 +334,7 @@ private void BuildCameraControls()
 					(int)show.Arrangement, i => sw.SetArrangement((CameraArrangement)i), 0);
 				laySel.Width = 450;
 
-				var cams2 = Row(laySel);
+				var layoutRow = Row(laySel);
 				var picks = Row();
 				// The picker follows its OWN slot: asking by camera name would make two panes
 				// on one camera both claim the selection.
@@ -358,14 +358,14 @@ private void BuildCameraControls()
 							i => sw.SetPip(Corners[i], st.PipPercent), 0);
 						cornerSel.Width = 136;
 						ToolTipService.SetToolTip(cornerSel, T("BOX CORNER"));
-						cams2.Children.Add(cornerSel);
+						layoutRow.Children.Add(cornerSel);
 						// A size not found in PipSizes shows the first chip, S, as selected.
 						var sizeSel = Chips(new[] { "S", "M", "L" },
 							Math.Max(0, Array.IndexOf(PipSizes, show.PipPercent)),
 							i => sw.SetPip(st.PipCorner, PipSizes[i]), 0);
 						sizeSel.Width = 108;
 						ToolTipService.SetToolTip(sizeSel, T("BOX SIZE"));
-						cams2.Children.Add(sizeSel);
+						layoutRow.Children.Add(sizeSel);
 						break;
 					// With three panes the first is labelled BIG and the others 2 and 3; otherwise
 					// the panes are numbered 1 to n.
@@ -375,7 +375,7 @@ private void BuildCameraControls()
 								i == 0 && show.Slots.Count == 3 ? "BIG" : $"{i + 1}", SlotPicker(i, cams, show)));
 						break;
 				}
-				follow.Children.Add(Scroller(cams2));
+				follow.Children.Add(Scroller(layoutRow));
 				// Single adds no pickers, so no empty row is added.
 				if (picks.Children.Count > 0) follow.Children.Add(Scroller(picks));
 

@@ -1,8 +1,6 @@
 /*
  * Immutable streaming destination whose records compare equal when all their values match.
  */
-#nullable enable
-
 using TvBroadcaster.Core.Panel;
 
 namespace TvBroadcaster.App.Services;

@@ -275,7 +275,7 @@ public sealed class Studio : IAsyncDisposable
         // away in between. The new source matches the compositor size, or the target's encoding
         // when no compositor exists yet.
         StopShare(switchScene: false);
-        var enc=Target?.Encoding??new Encoding(1280,720,30,2500,3500,128,2);
+        var enc=Target?.Encoding??new Encoding();
         var src=new ScreenSource(target,enc.Fps,Compositor?.Width??enc.Width,Compositor?.Height??enc.Height);
         src.Closed+=()=>StopShare(switchScene:true);
         src.Start();
@@ -424,7 +424,7 @@ public sealed class Studio : IAsyncDisposable
     }
 
     private EncodeSettings CurrentEncodeSettings() {
-        var enc=Target?.Encoding??new Encoding(1280,720,30,2500,3500,128,2);
+        var enc=Target?.Encoding??new Encoding();
         // Fixed output bitrate when the operator chose one.
         var fixedKbps=Settings.FixedKbps>0?Settings.FixedKbps:(int?)null;
         // The maximum rate is never allowed below the target rate. A fixed rate of zero or less
